@@ -114,7 +114,7 @@ public static class BootModeExtensions
     };
 
     /// <summary>Maps a numeric boot type code (0-3) to a <see cref="BootMode"/>.</summary>
-    public static BootMode ToBootMode(int code) => code switch
+    public static BootMode ToBootMode(this int code) => code switch
     {
         0 => BootMode.Cold,
         1 => BootMode.FastStartup,

@@ -15,6 +15,10 @@ namespace License.Sdk.License;
 /// local fallback.
 /// </summary>
 public sealed record LicenseCheckResult(bool Valid, string Message, VerifyResult? Verify, StoredLicense? Stored, LicenseCheckSource Source = LicenseCheckSource.Online);
+/// <summary>
+/// The licence record kept per product as JSON; Offline marks one imported from a signed file.
+/// </summary>
+public sealed record StoredLicense(long MachineId, string LicenseKey, string LicenseType, DateTime ExpireTime, int GraceDays, DateTime LastVerifiedAtUtc, bool Offline);
 public sealed class LicenseManager { private readonly LicenseClient _client; private readonly HardwareFingerprint _fingerprint; private readonly string _storageDirectory; private readonly string? _offlinePublicKeyPem; private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
  public LicenseManager(LicenseClient client, HardwareFingerprint fingerprint, string? storageDirectory = null, string? offlinePublicKeyPem = null) { _client = client; _fingerprint = fingerprint; _storageDirectory = storageDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LicenseSystem"); _offlinePublicKeyPem = offlinePublicKeyPem; }
  /// <summary>
