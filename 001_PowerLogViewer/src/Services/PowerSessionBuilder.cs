@@ -404,8 +404,7 @@ public static class PowerSessionBuilder
             // Only these kinds count as proof that the system was still up; startups, clean
             // shutdowns and boot-type records do not.
             if (r.Kind is PowerEventKind.Sleep or PowerEventKind.Resume
-                or PowerEventKind.ShutdownInitiated
-                or PowerEventKind.DisplayOn or PowerEventKind.DisplayOff)
+                or PowerEventKind.ShutdownCommand or PowerEventKind.Uptime)
             {
                 if (r.Time > last)
                 {
