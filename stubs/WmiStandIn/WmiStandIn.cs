@@ -49,7 +49,7 @@ public sealed class ManagementObjectSearcher : IDisposable
                 continue;
             }
 
-            objects.Add(new ManagementObject(new PropertyData(property, values.TryGetValue(property, out var v) ? v : null)));
+            objects.Add(new ManagementObject(new PropertyData(values.TryGetValue(property, out var v) ? v : null)));
         }
 
         return new ManagementObjectCollection(objects);
@@ -97,13 +97,7 @@ public sealed class PropertyDataCollection : IEnumerable
 
 public sealed class PropertyData
 {
-    internal PropertyData(string name, object? value)
-    {
-        Name = name;
-        Value = value;
-    }
-
-    public string Name { get; }
+    internal PropertyData(object? value) => Value = value;
 
     public object? Value { get; }
 }
