@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using License.Domain;
 using License.Sdk.Fingerprint;
 using DomainLicense = License.Domain.License;
@@ -124,6 +123,13 @@ public class DomainTests
 
         feedback.Attach(new string('p', 300), new string('t', 60), 5);
         Assert.Equal((256, 50), (feedback.AttachmentPath!.Length, feedback.AttachmentContentType!.Length));
+    }
+
+    [Fact]
+    public void App_user_needs_an_open_id_and_trims_it()
+    {
+        Assert.Throws<ArgumentException>(() => AppUser.Create(" ", "n"));
+        Assert.Equal("oid", AppUser.Create(" oid ", null).OpenId);
     }
 
     [Fact]

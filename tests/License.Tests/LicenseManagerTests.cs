@@ -48,6 +48,22 @@ public sealed class LicenseManagerTests : IDisposable
         Assert.Equal((7L, 7, new DateTime(2099, 6, 1, 0, 0, 0, DateTimeKind.Utc)), (check.Stored!.MachineId, check.Stored.GraceDays, check.Stored.ExpireTime));
     }
 
+    [Fact]
+    public async Task Order_registers_the_machine_first()
+    {
+        var paths = new List<string>();
+        var manager = Manager(path =>
+        {
+            paths.Add(path);
+            return Ok("{\"machineId\":7,\"orderNo\":\"LS1\",\"tradeType\":\"Native\",\"totalFeeFen\":9900,\"codeUrl\":\"weixin://pay\"}");
+        });
+
+        var order = await manager.CreateOrderAsync("PRO", "Native");
+
+        Assert.Equal(("LS1", 9900, "weixin://pay"), (order.OrderNo, order.TotalFeeFen, order.CodeUrl));
+        Assert.Equal(["/api/v1/machine/register", "/api/v1/order/create"], paths);
+    }
+
     [Theory]
     [InlineData("rejected", 0, 30, false, LicenseCheckSource.ServerRejected)]
     [InlineData("invalid", 0, 30, false, LicenseCheckSource.Online)]
