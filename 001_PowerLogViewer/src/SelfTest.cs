@@ -181,9 +181,9 @@ internal static class SelfTest
         MainForm.SuppressMailNotification = true;
         MainForm.SuppressCloseToTray = true;
 
-        // startMinimized: false makes the window appear. It is then pinned to the top-left corner
-        // of the screen and kept off the taskbar.
-        using var form = new MainForm(startMinimized: false);
+        // A normal launch, not one from auto-start. The window is pinned to the top-left corner of
+        // the screen and kept off the taskbar.
+        using var form = new MainForm(launchedByAutoStart: false);
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new System.Drawing.Point(0, 0);
         form.ShowInTaskbar = false;

@@ -479,6 +479,7 @@ internal sealed class MainForm : Form
             // No time limit is passed here, unlike the test and shutdown sends.
             var results = NotifyDispatcher.Send(mailReady ? mail : null, channels, msgSubject, msgBody, msgHtml);
             NotifyDispatcher.RecordHistory("开机通知", results);
+            if (results.Any(r => r.Success)) BootNotifyState.MarkNotified();
             return new BootNotifyOutcome(false, string.Empty, decision.Abnormal, results, currentIp);
         });
 
