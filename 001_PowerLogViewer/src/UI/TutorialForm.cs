@@ -297,7 +297,8 @@ internal sealed class TutorialForm : Form
 
     private Control BuildFooter()
     {
-        var footer = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Canvas, Margin = Padding.Empty };
+        // Starts at the width it fills, so the right-anchored button keeps its 24 px gap on net48.
+        var footer = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Canvas, Margin = Padding.Empty, Width = ClientSize.Width };
         var close = new RoundedButton
         {
             Text = "关闭",

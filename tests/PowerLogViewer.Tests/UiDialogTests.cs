@@ -1,0 +1,81 @@
+using System.Reflection;
+using PowerLogViewer.UI;
+using PowerLogViewer.UI.Controls;
+
+namespace PowerLogViewer.Tests;
+
+[Collection("WinForms")]
+public class UiDialogTests
+{
+    private static IEnumerable<Control> Descendants(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+    private static void Raise(Control control, string method, EventArgs e) =>
+        typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);
+
+    [Fact]
+    public void Tutorial_shows_each_chapter_with_its_figure_and_a_figure_opens_the_viewer()
+    {
+        using var form = new TutorialForm();
+        form.Show();
+        Application.DoEvents();
+        Assert.Equal(13, TutorialForm.ChapterCount);
+        for (var i = 0; i < TutorialForm.ChapterCount; i++)
+        {
+            form.GoToChapter(i);
+            Application.DoEvents();
+            Assert.Equal(TutorialForm.ChapterTitleAt(i), form.CurrentChapterTitleForDiagnostics);
+            // Only the authorisation-code chapter has no figure.
+            Assert.Equal(i == TutorialForm.AuthCodeChapterIndex ? 0 : 1, Descendants(form).OfType<PictureBox>().Count());
+        }
+
+        form.GoToChapter(0);
+        Application.DoEvents();
+        string? viewerTitle = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var viewer = Application.OpenForms.OfType<ImageViewerForm>().FirstOrDefault();
+            if (viewer == null) return;
+            timer.Stop();
+            viewerTitle = viewer.Text;
+            viewer.Close();
+        };
+        timer.Start();
+        Raise(Descendants(form).OfType<PictureBox>().Single(), "OnClick", EventArgs.Empty);
+        Assert.Equal("主界面全貌（当前为开机会话视图）", viewerTitle);
+    }
+
+    [Fact]
+    public void Image_viewer_shows_the_image_closes_on_escape_and_disposes_it()
+    {
+        var image = new Bitmap(300, 200);
+        var viewer = new ImageViewerForm(image, "图");
+        viewer.Show();
+        Application.DoEvents();
+        Assert.Same(image, Descendants(viewer).OfType<PictureBox>().Single().Image);
+        Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+        Application.DoEvents();
+        Assert.True(viewer.IsDisposed);
+        Assert.Throws<ArgumentException>(() => image.Width);
+    }
+
+    [Fact]
+    public void Custom_dev_copies_the_contact_and_reports_opening_the_website()
+    {
+        using var form = new CustomDevForm();
+        form.Show();
+        Application.DoEvents();
+        var buttons = Descendants(form).OfType<RoundedButton>().ToList();
+        string Status() => Descendants(form).OfType<Label>().Select(l => l.Text)
+            .Single(t => t.StartsWith("已") || t.StartsWith("复制失败") || t.StartsWith("打开浏览器失败"));
+
+        buttons.First(b => b.Text == "复制").PerformClick();
+        Assert.Equal("contact@devstudio.example", Clipboard.GetText());
+        Assert.Equal("已复制邮箱：contact@devstudio.example", Status());
+
+        // Without a desktop URL handler (Mono here) the form reports the failure itself.
+        buttons.Single(b => b.Text == "打开官网").PerformClick();
+        Assert.Matches("^(已在浏览器中打开|打开浏览器失败，请手动访问) www.devstudio.example", Status());
+    }
+}
