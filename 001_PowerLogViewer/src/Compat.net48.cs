@@ -72,19 +72,3 @@ internal static class TaskCompat
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
     }
 }
-
-/// <summary>Control.DeviceDpi, which Mono lacks: the DPI of the screen the control is drawn on.</summary>
-internal static class ControlCompat
-{
-    extension(Control control)
-    {
-        public int DeviceDpi
-        {
-            get
-            {
-                using var g = control.CreateGraphics();
-                return (int)g.DpiX;
-            }
-        }
-    }
-}
