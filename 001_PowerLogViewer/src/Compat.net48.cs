@@ -64,3 +64,11 @@ internal static class TextBoxCompat
         catch (EntryPointNotFoundException) { }
     }
 }
+
+internal static class TaskCompat
+{
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+}
