@@ -28,3 +28,11 @@ internal static class StringCompat
         return sb.Append(s, start, s.Length - start).ToString();
     }
 }
+
+internal static class TaskCompat
+{
+    extension(Task task)
+    {
+        public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+    }
+}
