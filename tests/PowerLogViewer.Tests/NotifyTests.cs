@@ -142,8 +142,9 @@ public class NotifyTests
         var mail = new MailConfig { Host = "127.0.0.1", Port = ((IPEndPoint)silent.LocalEndpoint).Port, Sender = "a@x.com", Recipients = ["b@x.com"] };
         ImChannelConfig Hook(string url) => new() { Channel = ImChannel.CustomWebhook, Enabled = true, Webhook = url };
         NotifyHistory.Clear();
+        ThreadPool.SetMinThreads(16, 16);   // each channel blocks a pool thread; Mono's pool grows slowly
 
-        var results = NotifyDispatcher.Send(mail, [Hook(ok.Url), Hook(refused.Url), Hook("ftp.example")], "主题", "正文", "<p/>", TimeSpan.FromSeconds(3));
+        var results = NotifyDispatcher.Send(mail, [Hook(ok.Url), Hook(refused.Url), Hook("ftp.example")], "主题", "正文", "<p/>", TimeSpan.FromSeconds(5));
         NotifyDispatcher.RecordHistory("测试通知", results);
         silent.Stop();
 
