@@ -1,10 +1,14 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using MimeKit;
 using PowerLogViewer.Models;
 using PowerLogViewer.Services;
+using PowerLogViewer.UI;
+using PowerLogViewer.UI.Controls;
 
 namespace PowerLogViewer.Tests;
 
@@ -27,6 +31,112 @@ public class NotifyTests
         new() { StartTime = new(2026, 9, 24, 7, 45, 0), EndTime = new(2026, 9, 24, 19, 15, 0), Duration = TimeSpan.FromHours(11.5), ShutdownType = "异常关机", EndTimeReconstructed = true },
         new() { StartTime = new(2026, 9, 25, 8, 0, 0), Duration = TimeSpan.FromHours(1), ShutdownType = "运行中" },
     ];
+
+    [Fact]
+    public void Settings_dialog_refuses_a_bad_address_then_sends_exports_imports_and_saves()
+    {
+        using var smtp = new FakeSmtp();
+        using var hook = new FakeWebhook(200);
+        NotifyHistory.Clear();
+        var mail = new MailConfig { Enabled = true, Host = "127.0.0.1", Port = smtp.Port, Security = SmtpSecurity.None, Sender = "me@x.com", Recipients = ["you@x.com"], Password = "pw" };
+        var im = new ImConfig { Enabled = true, Channels = [new() { Channel = ImChannel.CustomWebhook, Enabled = true, Webhook = hook.Url }] };
+        using var form = new MailSettingsForm(mail, im, new NotifyPolicy(), Sessions, false);
+        form.Show();
+        var status = Field<Label>(form, "_lblStatus");
+        RoundedButton Button(string text) => All(form).OfType<RoundedButton>().Single(b => b.Text == text);
+
+        Field<TextField>(form, "_txtRecipients").Value = "；,";
+        WithDialogs(Button("保存").PerformClick, Press("OK"));
+        Assert.Equal("请至少填写一个收件人邮箱。", status.Text);
+        Assert.Null(form.Result);
+        Field<TextField>(form, "_txtRecipients").Value = "you@x.com";
+
+        Button("发送测试").PerformClick();
+        PumpUntil(() => status.Text.StartsWith("发送"));
+        Assert.StartsWith("发送成功", status.Text);
+        Assert.True(smtp.Done.Wait(5000));
+        Assert.Equal("|me@x.com|pw", smtp.Auth);
+        Assert.StartsWith("【测试】【开机通知】" + Environment.MachineName, smtp.Message!.Subject);
+        Assert.Contains("最近一次开机时间", smtp.Message.HtmlBody);
+        Assert.Contains("【测试】【开机通知】", hook.Bodies.Single());
+
+        // With the password (Yes) the import decrypts it again; without it (No) the draft has none.
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "plv-bundle-" + Guid.NewGuid().ToString("N"))).FullName;
+        foreach (var (answer, password) in new[] { ("Yes", "pw"), ("No", "") })
+        {
+            var file = Path.Combine(dir, answer + ".json");
+            WithDialogs(Button("导出").PerformClick, Press(answer), Press("Save", file));
+            Assert.Equal("配置已导出到 " + file, status.Text);
+            Field<TextField>(form, "_txtHost").Value = "changed";
+            WithDialogs(Button("导入").PerformClick, password == "" ? [Press("Open", file), Press("OK")] : [Press("Open", file)]);
+            Assert.Equal(("127.0.0.1", password), (Field<TextField>(form, "_txtHost").Value, Field<MailConfig>(form, "_draft").Password));
+        }
+        Field<TextField>(form, "_txtPassword").Value = "pw2";
+        Button("保存").PerformClick();
+        Assert.Equal(DialogResult.OK, form.DialogResult);
+        Assert.Equal(("127.0.0.1", "pw2", hook.Url), (form.Result.Host, form.Result.Password, form.ImResult.ActiveChannels.Single().Webhook));
+
+        // The history window lists both test sends, and clears them once confirmed.
+        using var history = new NotifyHistoryForm();
+        history.Show();
+        var grid = Field<DataGridView>(history, "_grid");
+        Assert.Equal(["you@x.com", "自定义 Webhook"], grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[2].Value).OrderBy(c => c, StringComparer.Ordinal));
+        Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.Equal(("测试通知", "成功"), ((string)r.Cells[1].Value, (string)r.Cells[3].Value)));
+        WithDialogs(All(history).OfType<RoundedButton>().Single(b => b.Text.Contains("清空")).PerformClick, Press("OK"));
+        Assert.Equal(0, grid.Rows.Count);
+        Assert.Empty(NotifyHistory.Load());
+    }
+
+    [Fact]
+    public void Onboarding_test_push_reaches_the_webhook()
+    {
+        using var hook = new FakeWebhook(200);
+        using var form = new OnboardingForm();
+        form.Show();
+        Field<NavList>(form, "_channels").SelectedIndex = 5;   // 自定义 Webhook
+        Field<TextField>(form, "_input").Value = hook.Url;
+        Field<RoundedButton>(form, "_btnTest").PerformClick();
+        var status = Field<Label>(form, "_lblStatus");
+        PumpUntil(() => !Field<bool>(form, "_busy"));
+        Assert.Equal("已发送，请在手机上确认收到。", status.Text);
+        Assert.Contains(Environment.MachineName + " 的通道测试", hook.Bodies.Single());
+    }
+
+    private static T Field<T>(object owner, string name) =>
+        (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+
+    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    private static void PumpUntil(Func<bool> done)
+    {
+        for (var clock = Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 30000; Thread.Sleep(20)) Application.DoEvents();
+        Assert.True(done());
+    }
+
+    /// <summary>Runs a step that opens modal dialogs, answering each new one with the next answer.</summary>
+    private static void WithDialogs(Action step, params Action<Form>[] answers)
+    {
+        var pending = new Queue<Action<Form>>(answers);
+        var seen = Application.OpenForms.Cast<Form>().ToList();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !seen.Contains(f));
+            if (dialog == null || pending.Count == 0) return;
+            seen.Add(dialog);
+            pending.Dequeue()(dialog);
+        };
+        timer.Start();
+        step();
+        Assert.Empty(pending);
+    }
+
+    /// <summary>Presses a button of Mono's message box or file dialog, typing a file name first if given.</summary>
+    private static Action<Form> Press(string button, string? fileName = null) => dialog =>
+    {
+        if (fileName != null) All(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
+        All(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
+    };
 
     [Theory]
     [InlineData(false, 9, 0, "【开机通知】", "2026-09-25 08:00:00", "1 小时 0 分", "最近一次开机时间")]

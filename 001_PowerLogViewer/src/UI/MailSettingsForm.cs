@@ -1204,7 +1204,7 @@ internal sealed class MailSettingsForm : Form
 
         try
         {
-            string json = ConfigBundle.Export(mail, im, policy, includeSecrets: choice == DialogResult.Yes);
+            string json = ConfigBundle.Export(mail, im, policy, includeSecret: choice == DialogResult.Yes);
             File.WriteAllText(dialog.FileName, json);
             SetStatus("配置已导出到 " + dialog.FileName, Theme.Green);
         }
