@@ -194,7 +194,8 @@ public class NotifyTests
     [Theory]
     [InlineData("{ 这不是 JSON")]
     [InlineData("null")]
-    [InlineData("{\"View\":\"chart\",\"SessionWeights\":null,\"Mail\":{\"Port\":\"x\"}}")]
+    [InlineData("{\"View\":\"chart\",\"Mail\":{\"Port\":\"x\"}}")]
+    [InlineData("{\"SessionWeights\":null}")]
     public void Settings_load_falls_back_to_defaults_on_a_bad_file(string content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(AppSettings.FilePath)!);
@@ -235,8 +236,7 @@ public class NotifyTests
     public void Bundle_import_drops_a_password_this_machine_cannot_decrypt()
     {
         var json = ConfigBundle.Export(new MailConfig { Host = "h", Password = "pw" }, new ImConfig(), new NotifyPolicy(), true);
-        var cipher = new MailConfig { Password = "pw" }.PasswordCipher;
-        var result = ConfigBundle.Import(json.Replace(json.Substring(json.IndexOf("dpapi-m:"), cipher.Length), "dpapi-m:AAAA"));
+        var result = ConfigBundle.Import(System.Text.RegularExpressions.Regex.Replace(json, "dpapi-m:[^\"]*", "dpapi-m:AAAA"));
         Assert.True(result.Ok);
         Assert.Equal("", result.Mail!.PasswordCipher);
         Assert.Contains(result.Warnings, w => w.Contains("无法在本机解密"));
