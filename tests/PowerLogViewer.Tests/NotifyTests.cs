@@ -20,6 +20,7 @@ internal static class TestSettingsHome
         Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "plv-tests-" + Guid.NewGuid().ToString("N"))).FullName);
 }
 
+[Collection("WinForms")]
 public class NotifyTests
 {
     private static readonly DateTime MailNow = new(2026, 9, 25, 9, 0, 0);
@@ -40,6 +41,7 @@ public class NotifyTests
         NotifyHistory.Clear();
         var mail = new MailConfig { Enabled = true, Host = "127.0.0.1", Port = smtp.Port, Security = SmtpSecurity.None, Sender = "me@x.com", Recipients = ["you@x.com"], Password = "pw" };
         var im = new ImConfig { Enabled = true, Channels = [new() { Channel = ImChannel.CustomWebhook, Enabled = true, Webhook = hook.Url }] };
+        OnUiThread();
         using var form = new MailSettingsForm(mail, im, new NotifyPolicy(), Sessions, false);
         form.Show();
         var status = Field<Label>(form, "_lblStatus");
@@ -91,6 +93,7 @@ public class NotifyTests
     public void Onboarding_test_push_reaches_the_webhook()
     {
         using var hook = new FakeWebhook(200);
+        OnUiThread();
         using var form = new OnboardingForm();
         form.Show();
         Field<NavList>(form, "_channels").SelectedIndex = 5;   // 自定义 Webhook
@@ -101,6 +104,9 @@ public class NotifyTests
         Assert.Equal("已发送，请在手机上确认收到。", status.Text);
         Assert.Contains(Environment.MachineName + " 的通道测试", hook.Bodies.Single());
     }
+
+    /// <summary>As under Application.Run, awaits in the forms resume on this (pumped) thread, not on xunit's workers.</summary>
+    private static void OnUiThread() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
     private static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
