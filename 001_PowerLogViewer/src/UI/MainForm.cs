@@ -1791,7 +1791,7 @@ internal sealed class MainForm : Form
                     + $"睡眠：{CsvExporter.FormatDuration(sleep)}（{session.SleepSegments.Count} 段）";
             }
 
-            if (session.BootMode != BootMode.Unknown && session.BootMode != BootMode.Normal)
+            if (session.BootMode != BootMode.Unknown && session.BootMode != BootMode.Cold)
             {
                 // Only unusual boot modes get an explanation on the start-time cell.
                 row.Cells[0].ToolTipText = "启动类型：" + session.BootMode.ToDetail();
