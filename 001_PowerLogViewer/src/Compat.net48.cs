@@ -72,3 +72,44 @@ internal static class TaskCompat
         public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
     }
 }
+
+/// <summary>
+/// Control.DeviceDpi: Mono's reference assemblies declare it but its runtime lacks it, so callers
+/// ask the screen's DPI through this instead.
+/// </summary>
+internal static class ControlCompat
+{
+    public static int ScreenDpi(this Control control)
+    {
+        using var g = control.CreateGraphics();
+        return (int)g.DpiX;
+    }
+}
+
+/// <summary>
+/// Control.DrawToBitmap: Mono paints the control alone and none of its children, so there the
+/// picture of a shown control is copied from the screen instead; elsewhere DrawToBitmap runs.
+/// </summary>
+internal static class DrawToBitmapCompat
+{
+    private static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+
+    public static void RenderToBitmap(this Control control, Bitmap bitmap, Rectangle targetBounds)
+    {
+        if (!OnMono || !control.IsHandleCreated || !control.Visible)
+        {
+            control.DrawToBitmap(bitmap, targetBounds);
+            return;
+        }
+
+        // The client area sits at this offset inside the control's outer bounds (a form's frame).
+        var client = control.RectangleToScreen(control.ClientRectangle);
+        var outer = control.Parent == null ? control.Location : control.Parent.RectangleToScreen(control.Bounds).Location;
+        var source = Rectangle.Intersect(client, Screen.FromControl(control).Bounds);
+        if (source.IsEmpty) return;
+        using var g = Graphics.FromImage(bitmap);
+        g.SetClip(targetBounds);
+        g.CopyFromScreen(source.Location,
+            new Point(targetBounds.X + source.X - outer.X, targetBounds.Y + source.Y - outer.Y), source.Size);
+    }
+}

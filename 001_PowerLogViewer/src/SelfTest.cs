@@ -454,7 +454,7 @@ internal static class SelfTest
         var bitmap = new Bitmap(Math.Max(1, form.Width), Math.Max(1, form.Height));
         // DrawToBitmap on a form draws the whole window, title bar and border included, which is
         // why region crops go through ClientBoundsInWindow.
-        form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height));
+        form.RenderToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height));
         return bitmap;
     }
 
@@ -2787,11 +2787,11 @@ internal static class SelfTest
             scrollBar.Invalidate();
             scrollBar.Update();
             using var barImage = new Bitmap(scrollBar.Width, scrollBar.Height);
-            scrollBar.DrawToBitmap(barImage, new System.Drawing.Rectangle(0, 0, scrollBar.Width, scrollBar.Height));
+            scrollBar.RenderToBitmap(barImage, new System.Drawing.Rectangle(0, 0, scrollBar.Width, scrollBar.Height));
             // The bar was found inside a parent's Controls collection, so Parent is set.
             var host = scrollBar.Parent!;
             using var hostImage = new Bitmap(host.Width, host.Height);
-            host.DrawToBitmap(hostImage, new System.Drawing.Rectangle(0, 0, host.Width, host.Height));
+            host.RenderToBitmap(hostImage, new System.Drawing.Rectangle(0, 0, host.Width, host.Height));
             using (var graphics = Graphics.FromImage(hostImage))
             {
                 graphics.DrawImage(barImage, scrollBar.Location);
@@ -2801,7 +2801,7 @@ internal static class SelfTest
         }
 
         using var shot = new Bitmap(dialog.Width, dialog.Height);
-        dialog.DrawToBitmap(shot, new System.Drawing.Rectangle(0, 0, dialog.Width, dialog.Height));
+        dialog.RenderToBitmap(shot, new System.Drawing.Rectangle(0, 0, dialog.Width, dialog.Height));
         shot.Save(png, ImageFormat.Png);
         dialog.Close();
         return 0;

@@ -964,7 +964,7 @@ sealed class ActivationForm : Form
         // The bitmap uses the form's outer Width and Height, so the whole window is captured, not
         // only the client area.
         using var bmp = new Bitmap(Width, Height);
-        DrawToBitmap(bmp, new Rectangle(Point.Empty, new Size(Width, Height)));
+        this.RenderToBitmap(bmp, new Rectangle(Point.Empty, new Size(Width, Height)));
         bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
     }
 

@@ -199,7 +199,7 @@ internal sealed class RenewalReminderForm : Form
         Update();
         Application.DoEvents();
         using var bmp = new Bitmap(Width, Height);
-        DrawToBitmap(bmp, new Rectangle(Point.Empty, new Size(Width, Height)));
+        this.RenderToBitmap(bmp, new Rectangle(Point.Empty, new Size(Width, Height)));
         bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
     }
 }

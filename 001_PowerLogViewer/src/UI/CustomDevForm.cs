@@ -322,7 +322,7 @@ internal sealed class CustomDevForm : Form
         Update();
         Application.DoEvents();
         using Bitmap bmp = new(Width, Height);
-        DrawToBitmap(bmp, new Rectangle(Point.Empty, new Size(Width, Height)));
+        this.RenderToBitmap(bmp, new Rectangle(Point.Empty, new Size(Width, Height)));
         bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
     }
 }

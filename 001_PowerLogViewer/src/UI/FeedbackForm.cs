@@ -300,7 +300,7 @@ internal sealed class FeedbackForm : Form
             // bitmap is disposed here because ApplyShot decodes its own copy from the encoded
             // bytes.
             using var bitmap = new Bitmap(owner.Width, owner.Height);
-            owner.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+            owner.RenderToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
             ApplyShot(EncodeShot(bitmap), "软件窗口截图");
         }
         catch (Exception ex) when (ex is ExternalException or ArgumentException or OutOfMemoryException)
@@ -542,7 +542,7 @@ internal sealed class FeedbackForm : Form
         Update();
         Application.DoEvents();
         using var shot = new Bitmap(Width, Height);
-        DrawToBitmap(shot, new Rectangle(Point.Empty, new Size(Width, Height)));
+        this.RenderToBitmap(shot, new Rectangle(Point.Empty, new Size(Width, Height)));
         // Writes the rendered form to the path given in png.
         shot.Save(png, ImageFormat.Png);
     }

@@ -1484,7 +1484,7 @@ internal sealed class MailSettingsForm : Form
         // Width and Height are the full window size, including the border and title bar, not just
         // the client area. The bitmap is disposed after the PNG is written.
         using var bitmap = new Bitmap(Width, Height);
-        DrawToBitmap(bitmap, new Rectangle(Point.Empty, new Size(Width, Height)));
+        this.RenderToBitmap(bitmap, new Rectangle(Point.Empty, new Size(Width, Height)));
         bitmap.Save(png, ImageFormat.Png);
     }
 }

@@ -2110,7 +2110,7 @@ internal sealed class MainForm : Form
             }
         }
 
-        sb.AppendLine($"Form ClientSize={ClientSize.Width}x{ClientSize.Height} Bounds={Bounds.Width}x{Bounds.Height} DeviceDpi={DeviceDpi} AutoScaleMode={AutoScaleMode}");
+        sb.AppendLine($"Form ClientSize={ClientSize.Width}x{ClientSize.Height} Bounds={Bounds.Width}x{Bounds.Height} DeviceDpi={this.ScreenDpi()} AutoScaleMode={AutoScaleMode}");
         sb.AppendLine($"Font={Font.Name} {Font.SizeInPoints}pt View={_activeView} Filter={_cboFilter.SelectedItem} Keyword=\"{Keyword}\"");
         sb.AppendLine($"Sessions={_sessions.Count} Records={_allRecords.Count} VisibleSessions={_gridSessions.Rows.Count} VisibleEvents={_gridEvents.Rows.Count}");
         Dump(Controls, 0);

@@ -579,7 +579,7 @@ internal sealed class TutorialForm : Form
         Update();
         Application.DoEvents();
         using var bitmap = new Bitmap(Width, Height);
-        DrawToBitmap(bitmap, new Rectangle(Point.Empty, new Size(Width, Height)));
+        this.RenderToBitmap(bitmap, new Rectangle(Point.Empty, new Size(Width, Height)));
         bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
     }
 
