@@ -106,21 +106,21 @@ public class NotifyTests
     }
 
     /// <summary>As under Application.Run, awaits in the forms resume on this (pumped) thread, not on xunit's workers.</summary>
-    private static void OnUiThread() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    internal static void OnUiThread() => SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
-    private static T Field<T>(object owner, string name) =>
+    internal static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
-    private static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
-    private static void PumpUntil(Func<bool> done)
+    internal static void PumpUntil(Func<bool> done)
     {
         for (var clock = Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 30000; Thread.Sleep(20)) Application.DoEvents();
         Assert.True(done());
     }
 
     /// <summary>Runs a step that opens modal dialogs, answering each new one with the next answer.</summary>
-    private static void WithDialogs(Action step, params Action<Form>[] answers)
+    internal static void WithDialogs(Action step, params Action<Form>[] answers)
     {
         var pending = new Queue<Action<Form>>(answers);
         var seen = Application.OpenForms.Cast<Form>().ToList();
@@ -138,7 +138,7 @@ public class NotifyTests
     }
 
     /// <summary>Presses a button of Mono's message box or file dialog, typing a file name first if given.</summary>
-    private static Action<Form> Press(string button, string? fileName = null) => dialog =>
+    internal static Action<Form> Press(string button, string? fileName = null) => dialog =>
     {
         if (fileName != null) All(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
         All(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
