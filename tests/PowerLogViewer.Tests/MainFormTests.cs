@@ -93,15 +93,17 @@ public class MainFormTests : IClassFixture<StandInServer>
     {
         using var form = Open(new AppSettings { RangeDays = 1 });
         Assert.Equal(0, Field<DataGridView>(form, "_gridSessions").Rows.Count);
-        Field<SegmentedControl>(form, "_quickRange").SelectedIndex = 4;   // 全部
-        Idle(form);
-        Assert.Equal(6, Field<DataGridView>(form, "_gridSessions").Rows.Count);
         Field<NoWheelDateTimePicker>(form, "_dtFrom").Value = new DateTime(2026, 12, 5);
         Field<NoWheelDateTimePicker>(form, "_dtTo").Value = new DateTime(2026, 12, 5);
         Idle(form);
         var rows = Field<DataGridView>(form, "_gridSessions").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value).ToList();
         Assert.Equal(["运行中", "异常关机"], rows);
         Assert.Contains("命中 11 条开关机事件", Status(form));
+        Field<SegmentedControl>(form, "_quickRange").SelectedIndex = 4;   // 全部
+        Idle(form);
+        Assert.Equal(6, Field<DataGridView>(form, "_gridSessions").Rows.Count);
+        form.Close();
+        Assert.Equal((true, 0), (AppSettings.Load().UsePreset, AppSettings.Load().RangeDays));   // 全部 comes back as 全部
     }
 
     [Fact]

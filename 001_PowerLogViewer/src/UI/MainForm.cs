@@ -2923,7 +2923,7 @@ internal sealed class MainForm : Form
         var bounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
         var settings = new AppSettings
         {
-            RangeDays = Math.Max(1, (int)(_dtTo.Value.Date - _dtFrom.Value.Date).TotalDays),
+            RangeDays = _dtFrom.Value.Date == _dtFrom.MinDate.Date ? 0 : Math.Max(1, (int)(_dtTo.Value.Date - _dtFrom.Value.Date).TotalDays),
             UsePreset = _usePreset,
             From = _usePreset ? null : _dtFrom.Value.ToString("yyyy-MM-dd"),
             To = _usePreset ? null : _dtTo.Value.ToString("yyyy-MM-dd"),
