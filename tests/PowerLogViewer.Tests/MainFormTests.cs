@@ -45,7 +45,7 @@ public class MainFormTests : IClassFixture<StandInServer>
         return form;
     }
 
-    private static void Idle(MainForm form) => PumpUntil(() => form.DumpRangeState().EndsWith("Busy=False Sessions=" + Field<List<Models.PowerSession>>(form, "_sessions").Count) && form.DumpRangeState().Contains("HasLoaded=True"));
+    private static void Idle(MainForm form) => PumpUntil(() => !form.IsBusyForDiagnostics && form.DumpRangeState().Contains("HasLoaded=True"));
 
     private static string Status(MainForm form) => Field<Label>(form, "_lblStatus").Text;
 
