@@ -12,12 +12,20 @@ using PowerLogViewer.UI.Controls;
 
 namespace PowerLogViewer.Tests;
 
-/// <summary>Points the settings folder (%APPDATA%, ~/.config under Mono) at a temp dir for the whole test run.</summary>
+/// <summary>
+/// Points the settings folder (%APPDATA%, ~/.config under Mono) at a temp dir for the whole test run,
+/// and makes sure the desktop exists, as on Windows: Mono's file dialogs open there and, on a fresh
+/// machine without ~/Desktop, stop on a message box the tests cannot foresee.
+/// </summary>
 internal static class TestSettingsHome
 {
     [ModuleInitializer]
-    internal static void Init() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "plv-tests-" + Guid.NewGuid().ToString("N"))).FullName);
+    internal static void Init()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "plv-tests-" + Guid.NewGuid().ToString("N"))).FullName);
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+    }
 }
 
 [Collection("WinForms")]
