@@ -1,10 +1,10 @@
 /*
- * The entry point. A diagnostics flag runs the matching SelfTest method and returns its exit code;
- * --uninstall removes the boot task and the auto-start entry. Otherwise the program keeps one
- * running copy (a second launch wakes the first and exits), checks the licence and, when neither a
- * licence nor an active trial lets it through, shows the activation window; cancelling that exits.
- * Then the main window runs until exit. The start-up flag marks a launch from the Run key or the
- * boot task.
+ * The entry point. --uninstall removes the boot task and the auto-start entry. Otherwise the
+ * program checks the licence and, when neither a licence nor an active trial lets it through, shows
+ * the activation window; cancelling that exits. Past it a diagnostics flag runs the matching
+ * SelfTest method and returns its exit code; otherwise the program keeps one running copy (a second
+ * launch wakes the first and exits) and the main window runs until exit. The start-up flag marks a
+ * launch from the Run key or the boot task.
  */
 using PowerLogViewer.Licensing;
 using PowerLogViewer.Models;
@@ -43,6 +43,9 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         var flag = args.Length > 0 ? args[0] : string.Empty;
 
+        if (flag == "--uninstall") return UninstallCleanup.Run();
+        if (!PassLicenseGate()) return 0;
+
         foreach (var (name, usage, run) in Diagnostics)
         {
             if (flag != name) continue;
@@ -54,16 +57,12 @@ internal static class Program
             return run(args);
         }
 
-        if (flag == "--uninstall") return UninstallCleanup.Run();
-
         using var guard = SingleInstanceGuard.Acquire();
         if (!guard.IsFirstInstance)
         {
             guard.SignalExistingInstance();
             return 0;
         }
-
-        if (!PassLicenseGate()) return 0;
 
         using var form = new MainForm(launchedByAutoStart: flag == AutoStart.Flag);
         guard.ListenForActivation(form.BringToFrontFromSecondLaunch);

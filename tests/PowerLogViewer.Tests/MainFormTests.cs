@@ -64,11 +64,14 @@ public class MainFormTests : IClassFixture<StandInServer>
     }
 
     [Fact]
-    public void Start_gate_shows_activation_and_cancelling_exits()
+    public void Start_gate_shows_activation_before_a_diagnostics_flag_and_cancelling_exits()
     {
         string? title = null;
-        WithDialogs(() => Assert.False(Program.PassLicenseGate()), dialog => { title = dialog.Text; PressButton("退出")(dialog); });
+        var report = Path.Combine(Path.GetTempPath(), "plv-self-" + Guid.NewGuid().ToString("N") + ".txt");
+        var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        WithDialogs(() => Assert.Equal(0, main.Invoke(null, [new[] { "--self-test", report }])), dialog => { title = dialog.Text; PressButton("退出")(dialog); });
         Assert.Equal("软件授权", title);
+        Assert.False(File.Exists(report));
     }
 
     [Fact]
@@ -313,10 +316,10 @@ public class MainFormTests : IClassFixture<StandInServer>
     }
 
     [Fact]
-    public void Unit_tests_flag_passes_every_section()
+    public void Logic_self_checks_pass_every_section()
     {
         var report = Path.Combine(Path.GetTempPath(), "plv-unit-" + Guid.NewGuid().ToString("N") + ".txt");
-        Assert.Equal(0, Run("--unit-tests", report));
+        Assert.Equal(0, SelfTest.RunUnitTests(report));
         Assert.Contains("失败 0 项", File.ReadAllText(report));
     }
 }
