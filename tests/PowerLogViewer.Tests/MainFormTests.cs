@@ -53,9 +53,6 @@ public class MainFormTests : IClassFixture<StandInServer>
     private static void Call(object owner, string method, params object[] args) =>
         owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, args);
 
-    private static Action<Form> PressButton(string text) => dialog =>
-        ((IButtonControl)All(dialog).First(c => c is IButtonControl && c.Text == text)).PerformClick();
-
     private static int Run(params string[] args)
     {
         using var process = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\""))) { UseShellExecute = false })!;
@@ -69,7 +66,7 @@ public class MainFormTests : IClassFixture<StandInServer>
         string? title = null;
         var report = Path.Combine(Path.GetTempPath(), "plv-self-" + Guid.NewGuid().ToString("N") + ".txt");
         var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
-        WithDialogs(() => Assert.Equal(0, main.Invoke(null, [new[] { "--self-test", report }])), dialog => { title = dialog.Text; PressButton("退出")(dialog); });
+        WithDialogs(() => Assert.Equal(0, main.Invoke(null, [new[] { "--self-test", report }])), dialog => { title = dialog.Text; Press("退出")(dialog); });
         Assert.Equal("软件授权", title);
         Assert.False(File.Exists(report));
     }
@@ -250,7 +247,7 @@ public class MainFormTests : IClassFixture<StandInServer>
             {
                 Field<ThemedCheckBox>(dialog, "_chkAutoStart").Checked = on;
                 Field<ThemedCheckBox>(dialog, "_chkSilentStart").Checked = on;
-                PressButton("保存")(dialog);
+                Press("保存")(dialog);
             });
             Assert.Equal((on, on, on), (AutoStart.IsEnabled(), BootTask.IsRegistered(), AppSettings.Load().SilentStart));
         }
@@ -268,7 +265,7 @@ public class MainFormTests : IClassFixture<StandInServer>
         {
             Field<NavList>(dialog, "_channels").SelectedIndex = 5;   // 自定义 Webhook
             Field<TextField>(dialog, "_input").Value = "http://127.0.0.1:9/hook";
-            PressButton("完成并开启通知")(dialog);
+            Press("完成并开启通知")(dialog);
         });
         var saved = AppSettings.Load();
         Assert.True(saved.Onboarded && saved.Im!.Enabled);

@@ -145,11 +145,11 @@ public class NotifyTests
         Assert.Empty(pending);
     }
 
-    /// <summary>Presses a button of Mono's message box or file dialog, typing a file name first if given.</summary>
+    /// <summary>Presses a button of a dialog (the program's or Mono's message box or file dialog), typing a file name first if given.</summary>
     internal static Action<Form> Press(string button, string? fileName = null) => dialog =>
     {
         if (fileName != null) All(dialog).OfType<ComboBox>().Single(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
-        All(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
+        ((IButtonControl)All(dialog).First(c => c is IButtonControl && c.Text == button)).PerformClick();
     };
 
     [Theory]
@@ -289,10 +289,7 @@ public class NotifyTests
 
         public FakeWebhook(int status)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/hook/";
-            probe.Stop();
+            Url = $"http://127.0.0.1:{StandInServer.FreePort()}/hook/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
             new Thread(() =>

@@ -51,15 +51,12 @@ internal sealed class SessionTimeline : Control
         var track = new Rectangle(LeftPad, TrackTop, Width - LeftPad - RightPad, TrackHeight);
         if (track.Width < 40 || _to <= _from) return;
 
-        using (var trackPath = Theme.RoundedRect(track, 3))
-        using (var trackFill = new SolidBrush(Theme.Zebra))
-        {
-            g.FillPath(trackFill, trackPath);
-        }
+        Theme.FillRounded(g, track, 3, Theme.Zebra);
 
         var span = (_to - _from).Ticks;
         int X(DateTime t) => track.Left + (int)Math.Round((double)(Clamp(t) - _from).Ticks / span * track.Width);
 
+        using var sleepFill = new SolidBrush(Theme.Slate);
         foreach (var session in _sessions)
         {
             if (session.StartTime is not { } start) continue;
@@ -73,7 +70,6 @@ internal sealed class SessionTimeline : Control
                 g.FillRectangle(fill, x1, track.Top, Math.Max(2, X(end) - x1), track.Height);
             }
 
-            using var sleepFill = new SolidBrush(Theme.Slate);
             foreach (var (sleep, resume) in session.SleepSegments)
             {
                 var s1 = X(sleep);
