@@ -49,10 +49,6 @@ public class MainFormTests : IClassFixture<StandInServer>
 
     private static string Status(MainForm form) => Field<Label>(form, "_lblStatus").Text;
 
-    /// <summary>Calls a non-public method, e.g. a private step MainForm takes on start or a control's OnClick.</summary>
-    private static void Call(object owner, string method, params object[] args) =>
-        owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, args);
-
     private static int Run(params string[] args)
     {
         using var process = Process.Start(new ProcessStartInfo("mono", $"\"{Exe}\" " + string.Join(" ", args.Select(a => $"\"{a}\""))) { UseShellExecute = false })!;

@@ -119,6 +119,10 @@ public class NotifyTests
     internal static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
 
+    /// <summary>Calls a non-public method, e.g. a private step MainForm takes on start or a control's OnClick.</summary>
+    internal static void Call(object owner, string method, params object[] args) =>
+        owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(owner, args);
+
     internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     internal static void PumpUntil(Func<bool> done)

@@ -1,18 +1,12 @@
-using System.Reflection;
 using PowerLogViewer.UI;
 using PowerLogViewer.UI.Controls;
+using static PowerLogViewer.Tests.NotifyTests;
 
 namespace PowerLogViewer.Tests;
 
 [Collection("WinForms")]
 public class UiDialogTests
 {
-    private static IEnumerable<Control> Descendants(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
-
-    private static void Raise(Control control, string method, EventArgs e) =>
-        typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);
-
     [Fact]
     public void Tutorial_shows_each_chapter_with_its_figure_and_a_figure_opens_the_viewer()
     {
@@ -26,7 +20,7 @@ public class UiDialogTests
             Application.DoEvents();
             Assert.Equal(TutorialForm.ChapterTitleAt(i), form.CurrentChapterTitleForDiagnostics);
             // Only the authorisation-code chapter has no figure.
-            Assert.Equal(i == TutorialForm.AuthCodeChapterIndex ? 0 : 1, Descendants(form).OfType<PictureBox>().Count());
+            Assert.Equal(i == TutorialForm.AuthCodeChapterIndex ? 0 : 1, All(form).OfType<PictureBox>().Count());
         }
 
         form.GoToChapter(0);
@@ -42,7 +36,7 @@ public class UiDialogTests
             viewer.Close();
         };
         timer.Start();
-        Raise(Descendants(form).OfType<PictureBox>().Single(), "OnClick", EventArgs.Empty);
+        Call(All(form).OfType<PictureBox>().Single(), "OnClick", EventArgs.Empty);
         Assert.Equal("主界面全貌（当前为开机会话视图）", viewerTitle);
     }
 
@@ -53,8 +47,8 @@ public class UiDialogTests
         var viewer = new ImageViewerForm(image, "图");
         viewer.Show();
         Application.DoEvents();
-        Assert.Same(image, Descendants(viewer).OfType<PictureBox>().Single().Image);
-        Raise(viewer, "OnKeyDown", new KeyEventArgs(Keys.Escape));
+        Assert.Same(image, All(viewer).OfType<PictureBox>().Single().Image);
+        Call(viewer, "OnKeyDown", new KeyEventArgs(Keys.Escape));
         Application.DoEvents();
         Assert.True(viewer.IsDisposed);
         Assert.Throws<ArgumentException>(() => image.Width);
@@ -66,8 +60,8 @@ public class UiDialogTests
         using var form = new CustomDevForm();
         form.Show();
         Application.DoEvents();
-        var buttons = Descendants(form).OfType<RoundedButton>().ToList();
-        string Status() => Descendants(form).OfType<Label>().Select(l => l.Text)
+        var buttons = All(form).OfType<RoundedButton>().ToList();
+        string Status() => All(form).OfType<Label>().Select(l => l.Text)
             .Single(t => t.StartsWith("已") || t.StartsWith("复制失败") || t.StartsWith("打开浏览器失败"));
 
         buttons.First(b => b.Text == "复制").PerformClick();
