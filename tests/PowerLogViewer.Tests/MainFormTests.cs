@@ -95,6 +95,11 @@ public class MainFormTests : IClassFixture<StandInServer>
         var rows = Field<DataGridView>(form, "_gridSessions").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value).ToList();
         Assert.Equal(["运行中", "异常关机"], rows);
         Assert.Contains("命中 11 条开关机事件", Status(form));
+        // Left open past midnight: the pickers were made yesterday, and a quick range still ends today.
+        Field<NoWheelDateTimePicker>(form, "_dtFrom").MaxDate = Field<NoWheelDateTimePicker>(form, "_dtTo").MaxDate = DateTime.Today.AddDays(-1);
+        Field<SegmentedControl>(form, "_quickRange").SelectedIndex = 1;   // 近 7 天
+        Idle(form);
+        Assert.Equal(DateTime.Today, Field<NoWheelDateTimePicker>(form, "_dtTo").Value.Date);
         Field<SegmentedControl>(form, "_quickRange").SelectedIndex = 4;   // 全部
         Idle(form);
         Assert.Equal(6, Field<DataGridView>(form, "_gridSessions").Rows.Count);
@@ -280,8 +285,13 @@ public class MainFormTests : IClassFixture<StandInServer>
         WithDialogs(() => Call(Field<TextLink>(form, "_customDevLink"), "OnClick", EventArgs.Empty), Note);
         WithDialogs(Field<RoundedButton>(form, "_btnFeedback").PerformClick, Note);
         Assert.Equal(["NotifyHistoryForm", "MailSettingsForm", "CustomDevForm", "FeedbackForm"], seen);
-        Call(Field<TextLink>(form, "_tutorialLink"), "OnClick", EventArgs.Empty);
-        Call(Field<TextLink>(form, "_tutorialLink"), "OnClick", EventArgs.Empty);
+        var tutorialLink = Field<TextLink>(form, "_tutorialLink");
+        var clicks = 0;
+        tutorialLink.Click += (_, _) => clicks++;
+        foreach (var message in new[] { 0x201, 0x202 })   // a left press and release, as the mouse sends them
+            Call(tutorialLink, "WndProc", Message.Create(tutorialLink.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)((5 << 16) | 10)));
+        Call(tutorialLink, "OnClick", EventArgs.Empty);
+        Assert.Equal(2, clicks);
         Assert.Single(Application.OpenForms.OfType<TutorialForm>());
         Application.OpenForms.OfType<TutorialForm>().Single().Close();
     }

@@ -41,6 +41,18 @@ public class UiDialogTests
     }
 
     [Fact]
+    public void Segmented_control_paints_after_its_items_shrink_under_the_pointer()
+    {
+        using var control = new SegmentedControl();
+        control.SetItems(["开机会话", "运行趋势", "事件明细"]);
+        Call(control, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, control.Width - 10, 10, 0));
+        control.SetItems(["开机会话"]);
+        using var bitmap = new Bitmap(control.Width, control.Height);
+        using var graphics = Graphics.FromImage(bitmap);
+        Call(control, "OnPaint", new PaintEventArgs(graphics, control.ClientRectangle));
+    }
+
+    [Fact]
     public void Image_viewer_shows_the_image_closes_on_escape_and_disposes_it()
     {
         var image = new Bitmap(300, 200);

@@ -51,8 +51,8 @@ sealed class ActivationForm : Form
     private readonly TrialStatus? _trial;
     /// <summary>
     /// Cancelled in OnFormClosing; every gate call from this form receives its token, and most
-    /// handlers filter OperationCanceledException out of their catch blocks so cancellation is not
-    /// written to the status line as an error.
+    /// handlers filter OperationCanceledException out of their error catch blocks and end quietly
+    /// on it, so cancellation is not written to the status line as an error.
     /// </summary>
     private readonly CancellationTokenSource _cts = new();
     /// <summary>
@@ -611,8 +611,8 @@ sealed class ActivationForm : Form
         SetBusy(true, renewal ? "正在创建续费订单…" : "正在创建订单…");
         try
         {
-            // The token cancels this request if the form closes; cancellation is not caught below
-            // and leaves the status untouched.
+            // The token cancels this request if the form closes; cancellation is caught on its own
+            // below and leaves the status untouched.
             var order = await _gate.CreateOrderAsync(_cts.Token);
             var pending = new PendingOrder(order.OrderNo, order.CodeUrl, order.TotalFeeFen);
             // An order without a payment URL is not stored and starts no polling, so the next
@@ -635,6 +635,10 @@ sealed class ActivationForm : Form
         {
             // Any failure other than cancellation leaves _order and the timer as they were.
             SetStatus(LicenseGate.Describe(ex), Theme.Red);
+        }
+        catch (OperationCanceledException)
+        {
+            // The form was closed while the request ran; nothing is left to report.
         }
         finally
         {
@@ -767,6 +771,10 @@ sealed class ActivationForm : Form
             // polling carries on with the next tick.
             SetStatus("查询订单状态失败：" + LicenseGate.Describe(ex), Theme.Amber);
         }
+        catch (OperationCanceledException)
+        {
+            // The form was closed while the request ran; nothing is left to report.
+        }
         finally
         {
             // Released in finally so an exception cannot block later ticks.
@@ -796,6 +804,10 @@ sealed class ActivationForm : Form
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             SetStatus(LicenseGate.Describe(ex), Theme.Red);
+        }
+        catch (OperationCanceledException)
+        {
+            // The form was closed while the request ran; nothing is left to report.
         }
         finally
         {
@@ -851,6 +863,10 @@ sealed class ActivationForm : Form
         {
             SetStatus(LicenseGate.Describe(ex), Theme.Red);
         }
+        catch (OperationCanceledException)
+        {
+            // The form was closed while the request ran; nothing is left to report.
+        }
         finally
         {
             SetBusy(false);
@@ -880,6 +896,10 @@ sealed class ActivationForm : Form
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             SetStatus(LicenseGate.Describe(ex), Theme.Red);
+        }
+        catch (OperationCanceledException)
+        {
+            // The form was closed while the request ran; nothing is left to report.
         }
         finally
         {

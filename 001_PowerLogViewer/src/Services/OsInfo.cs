@@ -80,9 +80,10 @@ internal static class OsInfo
     private static string ResolveProductName(string productName, string editionId, int build)
     {
         // Either value can mark a server, so detection still works when the other one is empty.
-        // For servers, the registry product name is kept as is.
+        // For servers, the registry product name is kept as is. ServerRdsh is the client's
+        // Enterprise multi-session edition, not a server.
         if (productName.Contains("Server", StringComparison.OrdinalIgnoreCase)
-            || editionId.Contains("Server", StringComparison.OrdinalIgnoreCase))
+            || (editionId != "ServerRdsh" && editionId.Contains("Server", StringComparison.OrdinalIgnoreCase)))
         {
             return productName.Length > 0 ? productName : "Windows Server";
         }
@@ -98,8 +99,8 @@ internal static class OsInfo
         {
             return string.Empty;
         }
-        // Server 家族不附加版本名。
-        if (editionId.Contains("Server", StringComparison.OrdinalIgnoreCase))
+        // Server 家族不附加版本名（ServerRdsh 是企业版多会话，不属于 Server）。
+        if (editionId != "ServerRdsh" && editionId.Contains("Server", StringComparison.OrdinalIgnoreCase))
         {
             return string.Empty;
         }

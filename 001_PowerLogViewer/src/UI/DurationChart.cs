@@ -372,7 +372,7 @@ internal sealed class DurationChart : Control
     }
 
     /// <summary>
-    /// <paramref name="hours"/> 一律以「小时」为单位；不足 2 小时保留一位小数，否则取整。
+    /// <paramref name="hours"/> 一律以「小时」为单位，最多保留一位小数，整点不带小数。
     /// </summary>
     private static string FormatHours(double hours)
     {
@@ -381,6 +381,7 @@ internal sealed class DurationChart : Control
         {
             return "0";
         }
-        return hours >= 2 ? Math.Round(hours).ToString() + "h" : hours.ToString("0.#", CultureInfo.InvariantCulture) + "h";
+        // Quarter lines of a 10h axis read 2.5h, 5h and 7.5h, matching where they are drawn.
+        return hours.ToString("0.#", CultureInfo.InvariantCulture) + "h";
     }
 }

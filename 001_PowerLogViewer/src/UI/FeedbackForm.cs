@@ -421,7 +421,8 @@ internal sealed class FeedbackForm : Form
 
     /// <summary>
     /// Runs as an async void handler. Every exception except cancellation is turned into status
-    /// text, and the UI is unlocked in finally.
+    /// text; cancellation, which comes from closing the form, ends the handler quietly. The UI is
+    /// unlocked in finally.
     /// </summary>
     private async void OnSubmit(object? sender, EventArgs e)
     {
@@ -459,6 +460,10 @@ internal sealed class FeedbackForm : Form
             // LicenseGate.Describe turns the exception into the message shown in red in the status
             // line.
             SetStatus(LicenseGate.Describe(ex), Theme.Red);
+        }
+        catch (OperationCanceledException)
+        {
+            // The form was closed while the submission ran; nothing is left to report.
         }
         finally
         {

@@ -1115,8 +1115,8 @@ internal sealed class MainForm : Form
         picker.Font = Theme.Body;
         picker.BackColor = Theme.SurfaceMuted;
         picker.ForeColor = Theme.TextPrimary;
-        // The pickers allow dates from the start of 2000 up to the day the form was created; the
-        // "全部" preset uses exactly this span.
+        // The pickers allow dates from the start of 2000 up to today, which ApplyPreset moves on
+        // when the window stays open past midnight; the "全部" preset uses exactly this span.
         picker.MinDate = new DateTime(2000, 1, 1);
         picker.MaxDate = DateTime.Today;
         picker.Value = DateTime.Today;
@@ -2795,7 +2795,7 @@ internal sealed class MainForm : Form
         {
             0 => OrderBy(items, s => s.StartTime ?? DateTime.MinValue, _sessionSortAscending),
             1 => OrderBy(items, s => s.EndTime ?? DateTime.MaxValue, _sessionSortAscending),
-            2 => OrderBy(items, s => s.Duration ?? TimeSpan.MinValue, _sessionSortAscending),
+            2 => OrderBy(items, s => s.ActiveDuration ?? TimeSpan.MinValue, _sessionSortAscending),
             3 => OrderBy(items, s => s.ShutdownType, _sessionSortAscending),
             _ => OrderBy(items, s => s.Note, _sessionSortAscending),
         };
@@ -3013,6 +3013,9 @@ internal sealed class MainForm : Form
 
     private void ApplyPreset(int days)
     {
+        // The maximum follows the date, so a window left open past midnight still reaches today;
+        // raising it changes neither value.
+        _dtFrom.MaxDate = _dtTo.MaxDate = DateTime.Today;
         // Zero or less selects the whole span the pickers allow; both pickers are set under
         // _suppressDateEvents so no refresh starts here.
         if (days <= 0)

@@ -366,7 +366,9 @@ internal sealed class TutorialForm : Form
             control.Dispose();
 
         _page.BackColor = Theme.Canvas;
-        _page.Location = new Point(PadX, 0);
+        // Placed relative to the current scroll offset, so scrolling back to the top below puts the
+        // heading at the top of the view.
+        _page.Location = new Point(PadX + _content.AutoScrollPosition.X, _content.AutoScrollPosition.Y);
 
         // y is a running offset within _page. Each Add helper places its controls at y and returns
         // the y where the next block starts.

@@ -94,6 +94,8 @@ internal sealed class SegmentedControl : Control
         // Keeps the previous selection if still in range, and a previous -1 becomes 0 for a
         // non-empty list; no SelectedIndexChanged is raised here.
         _selectedIndex = _items.Count == 0 ? -1 : Math.Clamp(_selectedIndex, 0, _items.Count - 1);
+        // The hovered segment may no longer exist, so hover waits for the next mouse move.
+        _hoverIndex = -1;
         FitToContent();
         Invalidate();
     }

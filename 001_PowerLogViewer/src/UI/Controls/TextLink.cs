@@ -29,6 +29,9 @@ internal sealed class TextLink : Control
             ControlStyles.ResizeRedraw |
             ControlStyles.SupportsTransparentBackColor,
             true);
+        // Click comes from OnMouseUp alone; the base control's own click on release would raise it
+        // a second time.
+        SetStyle(ControlStyles.StandardClick, false);
 
         BackColor = Color.Transparent;
         Size = new Size(90, 22);
@@ -91,6 +94,12 @@ internal sealed class TextLink : Control
             OnClick(EventArgs.Empty);
         }
     }
+
+    /// <summary>
+    /// Enter reaches OnKeyDown even on a form with an accept button, which would take it as a
+    /// dialog key.
+    /// </summary>
+    protected override bool IsInputKey(Keys keyData) => keyData == Keys.Enter || base.IsInputKey(keyData);
 
     protected override void OnKeyDown(KeyEventArgs e)
     {

@@ -142,9 +142,9 @@ public sealed class ThemedScrollBar : Control
             }
 
             // For example, a Height of 200 gives a 168 px track. Viewport 10 of Maximum 100 gives
-            // 16 px, which is raised to the 30 px floor.
+            // 16 px, which is raised to the 30 px floor; a track shorter than 30 px caps it.
             int h = (int)((double)_viewport / _maximum * TrackHeight);
-            return Math.Max(30, Math.Min(TrackHeight, h));
+            return Math.Min(TrackHeight, Math.Max(30, h));
         }
     }
 
