@@ -95,6 +95,7 @@ public class MainFormTests : IClassFixture<StandInServer>
         var rows = Field<DataGridView>(form, "_gridSessions").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[3].Value).ToList();
         Assert.Equal(["运行中", "异常关机"], rows);
         Assert.Contains("命中 11 条开关机事件", Status(form));
+        Assert.Equal(-1, Field<SegmentedControl>(form, "_quickRange").SelectedIndex);   // 今天 no longer lit
         // Left open past midnight: the pickers were made yesterday, and a quick range still ends today.
         Field<NoWheelDateTimePicker>(form, "_dtFrom").MaxDate = Field<NoWheelDateTimePicker>(form, "_dtTo").MaxDate = DateTime.Today.AddDays(-1);
         Field<SegmentedControl>(form, "_quickRange").SelectedIndex = 1;   // 近 7 天

@@ -66,6 +66,21 @@ public class PowerLogReaderTests
         Assert.Empty(result.Records);
     }
 
+    [Fact]
+    public void A_crash_with_no_recoverable_end_is_not_the_running_session()
+    {
+        var day = new DateTime(2026, 9, 12);
+        var sessions = PowerSessionBuilder.Build(new List<PowerEventRecord>
+        {
+            new() { Time = day.AddHours(10), Kind = PowerEventKind.Startup, EventId = 12 },
+            new() { Time = day.AddHours(16), Kind = PowerEventKind.Startup, EventId = 12 },
+            new() { Time = day.AddHours(16).AddSeconds(5), Kind = PowerEventKind.UnexpectedShutdown, EventId = 41 },
+        }, day.AddHours(20));
+
+        Assert.Equal(["异常关机", "运行中"], sessions.Select(s => s.ShutdownType));
+        Assert.Equal([false, true], sessions.Select(s => s.IsCurrent));
+    }
+
     // A 6008 time before the last sign of life is replaced by that sign as a lower bound.
     [Theory]
     [InlineData(PowerEventKind.Uptime, true)]

@@ -237,9 +237,10 @@ public sealed class PowerSession
     public string Note { get; set; } = string.Empty;
 
     /// <summary>
-    /// A session with no start is never current, even when it has no end.
+    /// A session with no start is never current, even when it has no end, and neither is an
+    /// abnormal one whose end could not be recovered.
     /// </summary>
-    public bool IsCurrent => StartTime is not null && EndTime is null;
+    public bool IsCurrent => StartTime is not null && EndTime is null && !IsUnexpected;
     /// <summary>
     /// Compares the exact label, so the default 未知 and any other wording give false.
     /// </summary>

@@ -1120,12 +1120,14 @@ internal sealed class MainForm : Form
         picker.MinDate = new DateTime(2000, 1, 1);
         picker.MaxDate = DateTime.Today;
         picker.Value = DateTime.Today;
-        // A user change switches to an explicit range and starts a refresh; programmatic changes
-        // set _suppressDateEvents first and skip this handler.
+        // A user change switches to an explicit range, highlights the preset it matches, if any,
+        // and starts a refresh; programmatic changes set _suppressDateEvents first and skip this
+        // handler.
         picker.ValueChanged += (_, _) =>
         {
             if (_suppressDateEvents) return;
             _usePreset = false;
+            SyncQuickRangeSelection();
             // The task is discarded; RefreshAsync reports its own errors and merges overlapping
             // calls through _pendingRefresh.
             _ = RefreshAsync();

@@ -31,6 +31,8 @@ internal sealed class TextArea : Control
 
         _input.BorderStyle = BorderStyle.None;
         _input.Multiline = true;
+        // Enter starts a new line instead of pressing the dialog's accept button.
+        _input.AcceptsReturn = true;
         _input.ScrollBars = ScrollBars.Vertical;
         _input.Font = Theme.Body;
         _input.BackColor = Theme.SurfaceMuted;
