@@ -16,7 +16,7 @@ namespace PowerLogViewer.Tests;
 public class MainFormTests : IClassFixture<StandInServer>
 {
     private static readonly string Root = StandInServer.Root;
-    private static readonly string Exe = Path.Combine(Root, "001_PowerLogViewer/bin/Debug/net48/PowerLogViewer.exe");
+    private static readonly string Exe = Path.Combine(Root, "PowerLogViewer/bin/Debug/net48/PowerLogViewer.exe");
 
     public MainFormTests(StandInServer server)
     {
