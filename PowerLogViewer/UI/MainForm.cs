@@ -99,11 +99,11 @@ internal sealed class MainForm : Form
     private readonly PictureBox _brandIcon = new();
     private readonly Panel _gridHost = new();
 
+    private readonly SessionTimeline _timeline = new();
+    private readonly DurationChart _chart = new();
     /// <summary>
     /// Filled by MakeStatCard while the stats area is built, keyed by the Stat* constants.
     /// </summary>
-    private readonly SessionTimeline _timeline = new();
-    private readonly DurationChart _chart = new();
     private readonly Dictionary<string, StatCard> _statCards = [];
     /// <summary>
     /// Debounces search typing; see the Tick handler set up in the constructor.
@@ -150,7 +150,7 @@ internal sealed class MainForm : Form
     private bool _suppressDateEvents;
 
     private string _activeView = ViewSessions;
-    private string _scanInfo = "就绪";
+    private string _statusMessage = "就绪";
     private string _summaryInfo = string.Empty;
 
     private MailConfig _mail = new();
@@ -242,7 +242,7 @@ internal sealed class MainForm : Form
                 entry.Secret = dialog.Secret;
                 entry.Enabled = true;
                 _im.Enabled = true;
-                _scanInfo = "已开启 " + ImChannelLabels.ToLabel(selected) + " 开机通知";
+                _statusMessage = "已开启 " + ImChannelLabels.ToLabel(selected) + " 开机通知";
                 UpdateStatusBar();
             }
         }
@@ -290,12 +290,12 @@ internal sealed class MainForm : Form
         // registration.
         if (_silentStart == BootTask.IsRegistered())
         {
-            _scanInfo = notice + (_silentStart ? "；开机通知任务已登记" : "；开机通知任务未登记");
+            _statusMessage = notice + (_silentStart ? "；开机通知任务已登记" : "；开机通知任务未登记");
             UpdateStatusBar();
             return;
         }
 
-        _scanInfo = notice + (_silentStart
+        _statusMessage = notice + (_silentStart
             ? "；正在登记开机通知任务，请在系统提示中授予管理员权限…"
             : "；正在注销开机通知任务，请在系统提示中授予管理员权限…");
         UpdateStatusBar();
@@ -306,7 +306,7 @@ internal sealed class MainForm : Form
         // A null result is shown as the success text for the chosen direction; any other string is
         // shown as returned.
         var resultMessage = _silentStart ? BootTask.Register() : BootTask.Unregister();
-        _scanInfo = notice + "；" + (resultMessage
+        _statusMessage = notice + "；" + (resultMessage
             ?? (_silentStart ? "已登记开机通知任务，开机免登录也会发送通知" : "已注销开机通知任务"));
         UpdateStatusBar();
     }
@@ -320,7 +320,7 @@ internal sealed class MainForm : Form
         // 开机自启已由后台任务发出同一次开机的通知时，本窗口不再重复发送。
         if (_launchedByAutoStart && BootNotifyState.HasNotifiedThisBoot())
         {
-            _scanInfo = "本次开机的通知已由后台任务发出";
+            _statusMessage = "本次开机的通知已由后台任务发出";
             UpdateStatusBar();
             return;
         }
@@ -390,7 +390,7 @@ internal sealed class MainForm : Form
             : [];
         if (!mailReady && channels.Count == 0)
         {
-            _scanInfo = "未启用任何通知通道，无法发送测试通知";
+            _statusMessage = "未启用任何通知通道，无法发送测试通知";
             UpdateStatusBar();
             return;
         }
@@ -400,7 +400,7 @@ internal sealed class MainForm : Form
         var (subject, body, html) = MailReportBuilder.Build(_sessions, DateTime.Now);
         subject = "【测试】" + subject;
 
-        _scanInfo = "正在发送测试通知…";
+        _statusMessage = "正在发送测试通知…";
         UpdateStatusBar();
         var results = await Task.Run(() =>
             NotifyDispatcher.Send(mailReady ? mail : null, channels, subject, body, html, TimeSpan.FromSeconds(30)));
@@ -409,7 +409,7 @@ internal sealed class MainForm : Form
         // failed, the shape DescribeNotifyResult expects.
         var sent = results.Where(r => r.Success).Select(r => r.Channel).ToList();
         var failed = results.Where(r => !r.Success).Select(r => r.Channel + "：" + r.Error).ToList();
-        _scanInfo = DescribeNotifyResult("测试通知", sent, failed);
+        _statusMessage = DescribeNotifyResult("测试通知", sent, failed);
         UpdateStatusBar();
     }
 
@@ -496,7 +496,7 @@ internal sealed class MainForm : Form
         {
             // Tells the user which policy rule suppressed the notice, using the text the policy
             // returned.
-            _scanInfo = "开机通知已按通知策略跳过：" + outcome.Suppressed;
+            _statusMessage = "开机通知已按通知策略跳过：" + outcome.Suppressed;
             UpdateStatusBar();
             return;
         }
@@ -505,7 +505,7 @@ internal sealed class MainForm : Form
         var failed = outcome.Results.Where(r => !r.Success).Select(r => r.Channel + "：" + r.Error).ToList();
         // An abnormal notice is reported under a separate title so the status line shows it was
         // flagged.
-        _scanInfo = DescribeNotifyResult(outcome.Abnormal ? "开机异常通知" : "开机通知", sent, failed);
+        _statusMessage = DescribeNotifyResult(outcome.Abnormal ? "开机异常通知" : "开机通知", sent, failed);
         UpdateStatusBar();
     }
 
@@ -569,10 +569,10 @@ internal sealed class MainForm : Form
 
             // The policy is asked about the current moment with abnormal set to false and no
             // reason, so only its time and rate rules can suppress a shutdown notice.
-            var shutdownPolicy = _notifyPolicy.Evaluate(DateTime.Now, false, string.Empty);
-            if (!shutdownPolicy.Send)
+            var shutdownDecision = _notifyPolicy.Evaluate(DateTime.Now, false, string.Empty);
+            if (!shutdownDecision.Send)
             {
-                Line("按通知策略跳过：" + shutdownPolicy.Suppressed + "。");
+                Line("按通知策略跳过：" + shutdownDecision.Suppressed + "。");
                 return;
             }
 
@@ -1667,7 +1667,7 @@ internal sealed class MainForm : Form
             {
                 status.Append("　⚠ ").Append(result.Warning);
             }
-            _scanInfo = status.ToString();
+            _statusMessage = status.ToString();
             UpdateStatusBar();
 
             if (result.Warning != null)
@@ -1681,7 +1681,7 @@ internal sealed class MainForm : Form
         {
             // On failure the previous records and sessions stay bound, so the grids keep showing
             // the last good read.
-            _scanInfo = "读取失败：" + ex.Message;
+            _statusMessage = "读取失败：" + ex.Message;
             UpdateStatusBar();
             MessageBox.Show(this,
                 "读取系统事件日志时发生错误：\r\n\r\n" + ex,
@@ -1964,7 +1964,7 @@ internal sealed class MainForm : Form
         // Statistics use all loaded sessions, not the filtered ones, so search and filters never
         // change the cards. Only sessions with start, end and duration count toward average and
         // maximum.
-        var granted = _sessions.Where(s => s.StartTime.HasValue && s.EndTime.HasValue && s.Duration.HasValue).ToList();
+        var completedSessions = _sessions.Where(s => s.StartTime.HasValue && s.EndTime.HasValue && s.Duration.HasValue).ToList();
         var bootCount = _sessions.Count(s => s.StartTime.HasValue);
         // Clean shutdowns are counted by the exact type text that the grid shows.
         var cleanCount = _sessions.Count(s => s.ShutdownType == "正常关机");
@@ -1977,12 +1977,12 @@ internal sealed class MainForm : Form
         SetStat(StatUnexpectedCount, unexpected.ToString());
         SetStatColor(StatUnexpectedCount, unexpected > 0 ? Theme.Red : Theme.TextPrimary);
 
-        if (granted.Count > 0)
+        if (completedSessions.Count > 0)
         {
             // Average over ticks gives a double, cast back to whole ticks; sessions of 2 h and 4 h
             // give 3 h.
-            var avg = TimeSpan.FromTicks((long)granted.Average(s => s.Duration!.Value.Ticks));
-            var max = granted.Max(s => s.Duration!.Value);
+            var avg = TimeSpan.FromTicks((long)completedSessions.Average(s => s.Duration!.Value.Ticks));
+            var max = completedSessions.Max(s => s.Duration!.Value);
             SetStat(StatAvgDuration, CsvExporter.FormatDuration(avg));
             SetStat(StatMaxDuration, CsvExporter.FormatDuration(max));
         }
@@ -2034,11 +2034,11 @@ internal sealed class MainForm : Form
 
     private void UpdateStatusBar()
     {
-        // _scanInfo and _summaryInfo are set separately, so a notice message and the statistics
+        // _statusMessage and _summaryInfo are set separately, so a notice message and the statistics
         // summary can both show.
         _lblStatus.Text = string.IsNullOrEmpty(_summaryInfo)
-            ? _scanInfo
-            : _scanInfo + "　|　" + _summaryInfo;
+            ? _statusMessage
+            : _statusMessage + "　|　" + _summaryInfo;
     }
 
     private void SetStat(string key, string value)
@@ -2418,12 +2418,12 @@ internal sealed class MainForm : Form
         try
         {
             Clipboard.SetText(sb.ToString());
-            _scanInfo = $"已复制 {rows.Count} 行到剪贴板";
+            _statusMessage = $"已复制 {rows.Count} 行到剪贴板";
             UpdateStatusBar();
         }
         catch (ExternalException ex)
         {
-            _scanInfo = "复制失败：" + ex.Message;
+            _statusMessage = "复制失败：" + ex.Message;
             UpdateStatusBar();
         }
     }
@@ -2461,7 +2461,7 @@ internal sealed class MainForm : Form
             else
                 CsvExporter.ExportSessions(dialog.FileName, sessions);
 
-            _scanInfo = "已导出：" + dialog.FileName;
+            _statusMessage = "已导出：" + dialog.FileName;
             UpdateStatusBar();
 
             if (MessageBox.Show(this, "导出完成。\r\n\r\n是否打开所在文件夹？", "导出成功",
@@ -2550,9 +2550,9 @@ internal sealed class MainForm : Form
             case "brandbar":
                 {
                     // 覆盖本机信息所在的整条品牌栏。
-                    var dock = _lblMachine.Parent;
-                    return dock == null ? Rectangle.Empty
-                        : RectangleToClient(dock.RectangleToScreen(dock.ClientRectangle));
+                    var brandBar = _lblMachine.Parent;
+                    return brandBar == null ? Rectangle.Empty
+                        : RectangleToClient(brandBar.RectangleToScreen(brandBar.ClientRectangle));
                 }
             case "toolbar":
                 {
@@ -3293,7 +3293,7 @@ internal sealed class MainForm : Form
         // The balloon stays for 3 seconds and confirms the new state.
         _trayIcon.ShowBalloonTip(3000);
 
-        _scanInfo = _notificationsPaused ? "通知已暂停（可在托盘菜单恢复）" : "通知已恢复";
+        _statusMessage = _notificationsPaused ? "通知已暂停（可在托盘菜单恢复）" : "通知已恢复";
         UpdateStatusBar();
     }
 
