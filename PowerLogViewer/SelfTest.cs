@@ -1313,7 +1313,7 @@ internal static class SelfTest
                 Success = true
             }));
             var capped = NotifyHistory.Load();
-            Check("历史记录条数被限制在 200 条", capped.Count == 200, capped.Count.ToString());
+            Check("历史记录条数被限制在 200 条", capped.Count == NotifyHistory.KeepEntries, capped.Count.ToString());
             Check("超出上限时保留的是最新记录", capped.Any(e => e.Channel == "通道229"));
 
             // MarkAbnormal must prefix the subject, put the reminder and the reason at the top of
@@ -1512,9 +1512,9 @@ internal static class SelfTest
         report.AppendLine("W. 教程章节入口（设置窗口跳转）");
         // Chapter indexes 6, 7 and 8 are the ones RunMailUiTest opens from the settings form, and
         // their titles must match what those buttons lead to.
-        Check("「查看设置教程」指向邮件通知章节", TutorialForm.ChapterTitleAt(6) == "配置邮件通知与开机自启", TutorialForm.ChapterTitleAt(6));
-        Check("「如何获取授权码」指向邮箱授权码章节", TutorialForm.ChapterTitleAt(7) == "获取邮箱 SMTP 授权码", TutorialForm.ChapterTitleAt(7));
-        Check("IM 页「查看设置教程」指向 IM 通知章节", TutorialForm.ChapterTitleAt(8) == "配置 IM 通知", TutorialForm.ChapterTitleAt(8));
+        Check("「查看设置教程」指向邮件通知章节", TutorialForm.ChapterTitleAt(TutorialForm.SettingsChapterIndex) == "配置邮件通知与开机自启", TutorialForm.ChapterTitleAt(TutorialForm.SettingsChapterIndex));
+        Check("「如何获取授权码」指向邮箱授权码章节", TutorialForm.ChapterTitleAt(TutorialForm.AuthCodeChapterIndex) == "获取邮箱 SMTP 授权码", TutorialForm.ChapterTitleAt(TutorialForm.AuthCodeChapterIndex));
+        Check("IM 页「查看设置教程」指向 IM 通知章节", TutorialForm.ChapterTitleAt(TutorialForm.ImChapterIndex) == "配置 IM 通知", TutorialForm.ChapterTitleAt(TutorialForm.ImChapterIndex));
 
         report.AppendLine();
         report.AppendLine("----------------------------------------------------------------");
@@ -1750,12 +1750,12 @@ internal static class SelfTest
 
     // ---------------------------------------------------------------- 界面截图
 
-    public static int RunLicenseUiTest(string png)
+    public static int RunLicenseUiTest(string screenshotPath)
     {
         // All outputs share the screenshot path minus its extension. The trace file is truncated
         // first and each step appends a time-stamped marker, so after a hang or a crash its last
         // line shows the last step reached.
-        var basePath = Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png));
+        var basePath = Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath));
         // Set before ActivationForm is constructed, so construction already sees it; it is not
         // reset afterwards.
         ActivationForm.SuppressAutoOrder = true;
@@ -1777,7 +1777,7 @@ internal static class SelfTest
             // before RenderPreview.
             Settle(200);
             Trace("D:pumped");
-            form.RenderPreview(png);
+            form.RenderPreview(screenshotPath);
             Trace("E:rendered");
             form.Close();
             Trace("F:closed");
@@ -2222,26 +2222,24 @@ internal static class SelfTest
         Recipients = ["owner@example.com", "ops@example.com"]
     };
 
-    public static int RunMailUiTest(string png)
+    public static int RunMailUiTest(string screenshotPath)
     {
         // Renders the settings form in several states, then opens tutorial chapters 6, 7 and 8
         // from it. Returns 1 unless every opened chapter has the expected title.
-        var mail = SampleMailConfig();
-        var im = SampleImConfig();
-        using var form = new MailSettingsForm(mail, im, SamplePolicy(), Array.Empty<PowerSession>(), true, false, SampleMachineCode);
+        using var form = new MailSettingsForm(SampleMailConfig(), SampleImConfig(), SamplePolicy(), Array.Empty<PowerSession>(), true, false, SampleMachineCode);
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new System.Drawing.Point(0, 0);
         form.Show();
         Settle(200);
-        form.RenderPreview(png);
+        form.RenderPreview(screenshotPath);
 
         // All toggles off renders the -off variant beside the main image; they are then all turned
         // on before the tab shots.
         form.SetToggles(false, false, false, false);
         Settle(120);
-        form.RenderPreview(Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png) + "-off" + Path.GetExtension(png)));
+        form.RenderPreview(Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath) + "-off" + Path.GetExtension(screenshotPath)));
 
-        var basePath = Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png));
+        var basePath = Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath));
         form.SetToggles(true, true, true, true);
         // Tab indexes 1, 2 and 3 match the -im, -policy and -about image names.
         form.SelectTabForDiagnostics(1);
@@ -2260,14 +2258,14 @@ internal static class SelfTest
         Settle(120);
         form.RenderPreview(basePath + "-about.png");
 
-        form.OpenTutorialForDiagnostics(6);
+        form.OpenTutorialForDiagnostics(TutorialForm.SettingsChapterIndex);
         // One DoEvents after each open lets the form process it before the title is read.
         Application.DoEvents();
         var mailChapter = form.TutorialChapterTitleForDiagnostics == "配置邮件通知与开机自启";
-        form.OpenTutorialForDiagnostics(7);
+        form.OpenTutorialForDiagnostics(TutorialForm.AuthCodeChapterIndex);
         Application.DoEvents();
         var codeChapter = form.TutorialChapterTitleForDiagnostics == "获取邮箱 SMTP 授权码";
-        form.OpenTutorialForDiagnostics(8);
+        form.OpenTutorialForDiagnostics(TutorialForm.ImChapterIndex);
         Application.DoEvents();
         var imChapter = form.TutorialChapterTitleForDiagnostics == "配置 IM 通知";
         form.CloseTutorialForDiagnostics();
@@ -2325,9 +2323,7 @@ internal static class SelfTest
             form.Close();
         }
 
-        var mail = SampleMailConfig();
-        var im = SampleImConfig();
-        using (var settings = new MailSettingsForm(mail, im, SamplePolicy(), Array.Empty<PowerSession>(), true, true, SampleMachineCode))
+        using (var settings = new MailSettingsForm(SampleMailConfig(), SampleImConfig(), SamplePolicy(), Array.Empty<PowerSession>(), true, true, SampleMachineCode))
         {
             settings.StartPosition = FormStartPosition.Manual;
             settings.Location = new System.Drawing.Point(0, 0);
@@ -2455,19 +2451,19 @@ internal static class SelfTest
         part.Save(path, ImageFormat.Png);
     }
 
-    public static int RunFeedbackUiTest(string png)
+    public static int RunFeedbackUiTest(string screenshotPath)
     {
         EnsureInitialized();
         // Renders the feedback form twice from a single Show: once with the flag false into the
         // given path, and once with it true into the -shot image.
-        var basePath = Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png));
+        var basePath = Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath));
         using var gate = new LicenseGate();
         using var form = new FeedbackForm(gate, "customer@example.com");
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new System.Drawing.Point(0, 0);
         form.Show();
         Settle(200);
-        form.RenderPreview(png, false);
+        form.RenderPreview(screenshotPath, false);
         form.RenderPreview(basePath + "-shot.png", true);
         form.Close();
         return 0;
@@ -2754,7 +2750,7 @@ internal static class SelfTest
         return string.IsNullOrWhiteSpace(value) ? "（未采集到）" : value;
     }
 
-    public static int RunDialogTest(string png)
+    public static int RunDialogTest(string screenshotPath)
     {
         // Builds a text dialog from a main form, then renders its scroll bar and the dialog
         // itself. The 40 filler lines make the text long enough to need the themed scroll bar.
@@ -2797,12 +2793,12 @@ internal static class SelfTest
                 graphics.DrawImage(barImage, scrollBar.Location);
             }
 
-            hostImage.Save(Path.Combine(Path.GetDirectoryName(png) ?? ".", "host.png"), ImageFormat.Png);
+            hostImage.Save(Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", "host.png"), ImageFormat.Png);
         }
 
         using var shot = new Bitmap(dialog.Width, dialog.Height);
         dialog.RenderToBitmap(shot, new System.Drawing.Rectangle(0, 0, dialog.Width, dialog.Height));
-        shot.Save(png, ImageFormat.Png);
+        shot.Save(screenshotPath, ImageFormat.Png);
         dialog.Close();
         return 0;
     }

@@ -223,7 +223,7 @@ sealed class ActivationForm : Form
         header.Controls.Add(_btnTrial);
 
         // Machine code card.
-        var miniCard = new UI.Controls.RoundedPanel
+        var machineCard = new UI.Controls.RoundedPanel
         {
             Location = new Point(24, 94),
             Size = new Size(612, 86),
@@ -251,9 +251,9 @@ sealed class ActivationForm : Form
         _lblFingerprint.ForeColor = Theme.TextTertiary;
         _lblFingerprint.AutoSize = true;
         _lblFingerprint.Location = new Point(16, 60);
-        miniCard.Controls.Add(machineCaption);
-        miniCard.Controls.Add(_lblMachine);
-        miniCard.Controls.Add(_lblFingerprint);
+        machineCard.Controls.Add(machineCaption);
+        machineCard.Controls.Add(_lblMachine);
+        machineCard.Controls.Add(_lblFingerprint);
 
         _modeSwitch.SetItems(["扫码购买", "卡密激活"]);
         _modeSwitch.SurroundColor = Theme.Canvas;
@@ -319,7 +319,7 @@ sealed class ActivationForm : Form
         Controls.Add(pageHost);
         Controls.Add(footer);
         Controls.Add(header);
-        Controls.Add(miniCard);
+        Controls.Add(machineCard);
         Controls.Add(_modeSwitch);
         CancelButton = _btnExit;
     }

@@ -4,7 +4,7 @@
  * drafts. BuildUi lays out four tab cards plus a start-up card shown on every tab, then
  * LoadAllIntoControls copies the drafts into the controls. The IM tab edits one channel at a time,
  * and FlushChannelEditor writes the editor panel back into _imDraft before any tab switch, channel
- * switch, collect or import. Collect, CollectIm and CollectPolicy build fresh objects from the
+ * switch, collect or import. CollectMail, CollectIm and CollectPolicy build fresh objects from the
  * controls for save, export and test sending, while import overwrites the drafts in place and
  * reloads everything.
  */
@@ -55,7 +55,7 @@ internal sealed class MailSettingsForm : Form
     /// in place, because the fields are readonly, while Save returns newly collected objects rather
     /// than these drafts.
     /// </summary>
-    private readonly MailConfig _draft;
+    private readonly MailConfig _mailDraft;
     private readonly ImConfig _imDraft;
     private readonly NotifyPolicy _policyDraft;
     /// <summary>
@@ -170,7 +170,7 @@ internal sealed class MailSettingsForm : Form
     public MailSettingsForm(MailConfig config, ImConfig im, NotifyPolicy policy,
         IReadOnlyList<PowerSession> sessions, bool autoStart, bool silentStart = false, string machineCode = "")
     {
-        _draft = config.Clone();
+        _mailDraft = config.Clone();
         _imDraft = im.Clone();
         _imDraft.Normalize();
         _policyDraft = policy.Clone();
@@ -341,10 +341,10 @@ internal sealed class MailSettingsForm : Form
             // each nested combo or numeric box creates that control's handle if needed, so
             // controls inside the cards get the dark style too.
             Theme.SetImmersiveDarkMode(Handle, true);
-            foreach (var dropdown in AllControls(this))
+            foreach (var control in AllControls(this))
             {
-                if (dropdown is ComboBox or NumericUpDown)
-                    Theme.SetImmersiveDarkMode(dropdown.Handle, true);
+                if (control is ComboBox or NumericUpDown)
+                    Theme.SetImmersiveDarkMode(control.Handle, true);
             }
         };
     }
@@ -437,11 +437,11 @@ internal sealed class MailSettingsForm : Form
         _lnkSettingsTutorial.Text = "查看设置教程";
         _lnkSettingsTutorial.Location = new Point(FieldX, y + 108);
         _lnkSettingsTutorial.Size = new Size(78, 22);
-        _lnkSettingsTutorial.Click += (_, _) => OpenTutorial(6);
+        _lnkSettingsTutorial.Click += (_, _) => OpenTutorial(TutorialForm.SettingsChapterIndex);
         _lnkAuthCodeTutorial.Text = "如何获取授权码？";
         _lnkAuthCodeTutorial.Location = new Point(FieldX + 92, y + 108);
         _lnkAuthCodeTutorial.Size = new Size(104, 22);
-        _lnkAuthCodeTutorial.Click += (_, _) => OpenTutorial(7);
+        _lnkAuthCodeTutorial.Click += (_, _) => OpenTutorial(TutorialForm.AuthCodeChapterIndex);
 
         _mailCard.Controls.Add(_chkAutoSend);
         _mailCard.Controls.Add(_chkShutdownNotify);
@@ -643,7 +643,7 @@ internal sealed class MailSettingsForm : Form
         // Placed under the list, which ends at 36 + 262 = 298.
         _lnkImTutorial.Location = new Point(LabelX, 314);
         _lnkImTutorial.Size = new Size(78, 22);
-        _lnkImTutorial.Click += (_, _) => OpenTutorial(8);
+        _lnkImTutorial.Click += (_, _) => OpenTutorial(TutorialForm.ImChapterIndex);
         _imCard.Controls.Add(_lnkImTutorial);
     }
 
@@ -692,13 +692,13 @@ internal sealed class MailSettingsForm : Form
 
         // Visibility alone changes per channel type. Hidden secret and template boxes are still
         // loaded here and still written back by FlushChannelEditor.
-        bool secret = ImChannelLabels.SupportsSecret(ch.Channel);
-        bool template = ImChannelLabels.SupportsTemplate(ch.Channel);
-        _lblImSecretCaption.Visible = secret;
-        _txtImSecret.Visible = secret;
-        _lblImTemplateCaption.Visible = template;
-        _txtImTemplate.Visible = template;
-        _lblImTemplateHint.Visible = template;
+        bool supportsSecret = ImChannelLabels.SupportsSecret(ch.Channel);
+        bool supportsTemplate = ImChannelLabels.SupportsTemplate(ch.Channel);
+        _lblImSecretCaption.Visible = supportsSecret;
+        _txtImSecret.Visible = supportsSecret;
+        _lblImTemplateCaption.Visible = supportsTemplate;
+        _txtImTemplate.Visible = supportsTemplate;
+        _lblImTemplateHint.Visible = supportsTemplate;
     }
 
     /// <summary>列表项带启用状态标记：● 已启用、○ 未启用。</summary>
@@ -990,22 +990,22 @@ internal sealed class MailSettingsForm : Form
         _loading = true;
         try
         {
-            _txtHost.Value = _draft.Host;
-            _txtSender.Value = _draft.Sender;
-            _txtSenderName.Value = _draft.SenderName;
-            _txtUser.Value = _draft.User;
+            _txtHost.Value = _mailDraft.Host;
+            _txtSender.Value = _mailDraft.Sender;
+            _txtSenderName.Value = _mailDraft.SenderName;
+            _txtUser.Value = _mailDraft.User;
             // The saved secret is never shown. An empty box at collect time means keep the stored
             // cipher.
             _txtPassword.Value = string.Empty;
-            _txtRecipients.Value = MailConfig.JoinRecipients(_draft.Recipients);
+            _txtRecipients.Value = MailConfig.JoinRecipients(_mailDraft.Recipients);
             // A stored port outside 1–65535 is clamped before assignment, e.g. 0 becomes 1 and
             // 70000 becomes 65535.
-            _numPort.Value = Math.Clamp(_draft.Port, 1, 65535);
+            _numPort.Value = Math.Clamp(_mailDraft.Port, 1, 65535);
             // An unknown security value makes IndexOf return -1, which Max turns into item 0
             // (SSL/TLS).
-            _cboSecurity.SelectedIndex = Math.Max(0, Array.IndexOf(SecurityOrder, _draft.Security));
-            _chkAutoSend.Checked = _draft.Enabled;
-            _chkShutdownNotify.Checked = _draft.ShutdownNotify;
+            _cboSecurity.SelectedIndex = Math.Max(0, Array.IndexOf(SecurityOrder, _mailDraft.Security));
+            _chkAutoSend.Checked = _mailDraft.Enabled;
+            _chkShutdownNotify.Checked = _mailDraft.ShutdownNotify;
 
             _chkImEnabled.Checked = _imDraft.Enabled;
             _chkImShutdown.Checked = _imDraft.ShutdownNotify;
@@ -1050,7 +1050,7 @@ internal sealed class MailSettingsForm : Form
     }
 
     /// <summary>从邮件页控件收集配置；授权码留空则沿用当前保存的加密值。</summary>
-    private MailConfig Collect()
+    private MailConfig CollectMail()
     {
         // Builds a fresh object on every call, so Save, export and test sending each get their own
         // copy. SelectedIndex -1 is clamped to item 0, and recipients are parsed from the
@@ -1073,7 +1073,7 @@ internal sealed class MailSettingsForm : Form
         if (_txtPassword.Value.Length > 0)
             config.Password = _txtPassword.Value;              // 重新输入授权码
         else
-            config.PasswordCipher = _draft.PasswordCipher;     // 留空：沿用原有的加密值
+            config.PasswordCipher = _mailDraft.PasswordCipher;     // 留空：沿用原有的加密值
 
         return config;
     }
@@ -1110,7 +1110,7 @@ internal sealed class MailSettingsForm : Form
             NotifyOnIpChange = _chkNotifyIpChange.Checked
         };
         // The policy and IM objects are normalized here, while the mail object is normalized by
-        // each caller after Collect.
+        // each caller after CollectMail.
         policy.Normalize();
         return policy;
     }
@@ -1146,7 +1146,7 @@ internal sealed class MailSettingsForm : Form
     /// </summary>
     private void Save()
     {
-        var mail = Collect();
+        var mail = CollectMail();
         mail.Normalize();
         var im = CollectIm();
         var policy = CollectPolicy();
@@ -1177,7 +1177,7 @@ internal sealed class MailSettingsForm : Form
     {
         // Exports the current control values, including unsaved edits, rather than the last saved
         // settings.
-        var mail = Collect();
+        var mail = CollectMail();
         mail.Normalize();
         var im = CollectIm();
         var policy = CollectPolicy();
@@ -1272,7 +1272,7 @@ internal sealed class MailSettingsForm : Form
     {
         // The draft fields are readonly, so imported values are copied into the existing objects
         // rather than swapping references.
-        CopyInto(_draft, mail);
+        CopyInto(_mailDraft, mail);
         _imDraft.Enabled = im.Enabled;
         _imDraft.ShutdownNotify = im.ShutdownNotify;
         // Cloned channels keep the draft independent of the import result object.
@@ -1288,7 +1288,7 @@ internal sealed class MailSettingsForm : Form
 
     /// <summary>
     /// Copies the stored cipher, not a plain password, so an imported secret reaches Save through
-    /// Collect's blank-password path.
+    /// CollectMail's blank-password path.
     /// </summary>
     private static void CopyInto(MailConfig target, MailConfig source)
     {
@@ -1325,7 +1325,7 @@ internal sealed class MailSettingsForm : Form
 
     private async void SendTest()
     {
-        var mail = Collect();          // 使用当前输入（含未保存的改动）
+        var mail = CollectMail();          // 使用当前输入（含未保存的改动）
         mail.Normalize();
         var im = CollectIm();
 
@@ -1336,7 +1336,7 @@ internal sealed class MailSettingsForm : Form
         // channel but both IM boxes unchecked, and mail ready, only mail is sent.
         var channels = (im.Enabled || im.ShutdownNotify)
             ? im.ActiveChannels
-            : (IReadOnlyList<ImChannelConfig>)[];
+            : [];
         if (!mailReady && channels.Count == 0)
         {
             ShowError("当前没有可用通道：请启用并填写邮件配置，或至少启用并填写一个 IM 通道。");
@@ -1385,7 +1385,7 @@ internal sealed class MailSettingsForm : Form
 
     /// <summary>
     /// Only the segment and footer buttons are disabled. Input fields stay editable, and the send
-    /// already works from the values Collect captured.
+    /// already works from the values CollectMail captured.
     /// </summary>
     private void SetBusy(bool busy)
     {

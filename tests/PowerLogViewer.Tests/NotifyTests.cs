@@ -79,7 +79,7 @@ public class NotifyTests
             Assert.Equal("配置已导出到 " + file, status.Text);
             Field<TextField>(form, "_txtHost").Value = "changed";
             WithDialogs(Button("导入").PerformClick, password == "" ? [Press("Open", file), Press("OK")] : [Press("Open", file)]);
-            Assert.Equal(("127.0.0.1", password), (Field<TextField>(form, "_txtHost").Value, Field<MailConfig>(form, "_draft").Password));
+            Assert.Equal(("127.0.0.1", password), (Field<TextField>(form, "_txtHost").Value, Field<MailConfig>(form, "_mailDraft").Password));
         }
         Field<TextField>(form, "_txtPassword").Value = "pw2";
         Button("保存").PerformClick();
