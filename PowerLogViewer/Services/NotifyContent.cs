@@ -12,10 +12,10 @@ internal static class NotifyContent
     {
         var banner = "<div style=\"margin:0 0 16px;padding:12px 16px;border-radius:8px;background:#fdecea;"
             + "border:1px solid #f5c2c0;color:#b3261e;font-size:15px;font-weight:600;\">⚠ 异常提醒："
-            + MailReportBuilder.H(reason) + "</div>";
+            + MailReportBuilder.EscapeMarkup(reason) + "</div>";
         // The banner goes right after the opening body tag, ahead of everything the body shows.
-        var body = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
-        var at = body < 0 ? 0 : html.IndexOf('>', body) + 1;
+        var bodyTag = html.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
+        var at = bodyTag < 0 ? 0 : html.IndexOf('>', bodyTag) + 1;
         return ("【异常】" + subject,
             $"【异常提醒】{reason}\n\n{text}",
             html.Insert(at, banner));

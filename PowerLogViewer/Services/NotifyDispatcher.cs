@@ -31,13 +31,11 @@ internal static class NotifyDispatcher
         var tasks = new List<Task<NotifyChannelResult>>();
         if (mail is not null)
         {
-            var mailSnapshot = mail;
-            tasks.Add(Task.Run(() => SendMail(mailSnapshot, subject, body, html)));
+            tasks.Add(Task.Run(() => SendMail(mail, subject, body, html)));
         }
         foreach (var channel in channels)
         {
-            var snapshot = channel;
-            tasks.Add(Task.Run(() => SendIm(snapshot, subject, body)));
+            tasks.Add(Task.Run(() => SendIm(channel, subject, body)));
         }
         // With no mail config and an empty channel list, nothing runs and an empty list is
         // returned without waiting.

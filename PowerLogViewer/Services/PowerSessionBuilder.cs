@@ -202,10 +202,10 @@ public static class PowerSessionBuilder
             var (message, rank) = DescribeCause(evidence, sleeping);
 
             // 同一次异常关机可能对应多条证据，只保留最具体的说明
-            var existing = noteRank.GetValueOrDefault(candidate);
+            var existingRank = noteRank.GetValueOrDefault(candidate);
             // The comparison is strictly greater, so on equal ranks the earlier evidence's note is
             // kept.
-            if (rank > existing)
+            if (rank > existingRank)
             {
                 candidate.Note = message;
                 noteRank[candidate] = rank;

@@ -24,7 +24,7 @@ namespace PowerLogViewer.Services;
 public sealed class SystemPowerLogReader
 {
     // -------------------------------------------------------------------
-    // Public constants
+    // Constants
     // -------------------------------------------------------------------
 
     /// <summary>Maximum number of events scanned per query to bound memory usage.</summary>
@@ -100,10 +100,8 @@ public sealed class SystemPowerLogReader
             // and ends the loop.
             while (reader.ReadEvent() is { } record)
             {
-                /// <summary>
-                /// Each record is disposed as soon as it has been handled, including on the
-                /// continue and break paths.
-                /// </summary>
+                // Each record is disposed as soon as it has been handled, including on the
+                // continue and break paths.
                 using (record)
                 {
                     scanned++;
