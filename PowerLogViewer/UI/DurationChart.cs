@@ -50,7 +50,6 @@ internal sealed class DurationChart : Control
     /// Index into _bars, or -1 when no bar is hovered.
     /// </summary>
     private int _hoverIndex = -1;
-    private IReadOnlyList<PowerSession> _sessions = Array.Empty<PowerSession>();
     private IReadOnlyList<SeriesItem> _series = Array.Empty<SeriesItem>();
 
     public DurationChart()
@@ -64,7 +63,6 @@ internal sealed class DurationChart : Control
 
     public void SetData(IReadOnlyList<PowerSession> sessions)
     {
-        _sessions = sessions;
         // Cleared because the old index may point at a bar that no longer exists or now means a
         // different session.
         _hoverIndex = -1;
@@ -202,23 +200,22 @@ internal sealed class DurationChart : Control
 
     private static void DrawGrid(Graphics graphics, Rectangle plot, double topHours)
     {
-        using var axis = new Pen(Theme.Border);
+        using var axisPen = new Pen(Theme.Border);
         using var gridPen = new Pen(Theme.Zebra);
-        using var textBrush = new SolidBrush(Theme.TextSecondary);
         for (var i = 0; i <= GridLines; i++)
         {
             // Five lines at quarters of the axis, the bottom one drawn with the axis pen; with a
             // top of 2h the labels read 0, 0.5h, 1h, 1.5h, 2h.
             var fraction = i / (double)GridLines;
             var y = plot.Bottom - (int)Math.Round(fraction * plot.Height);
-            graphics.DrawLine(i == 0 ? axis : gridPen, plot.Left, y, plot.Right, y);
+            graphics.DrawLine(i == 0 ? axisPen : gridPen, plot.Left, y, plot.Right, y);
 
             var label = FormatHours(topHours * fraction);
             var area = new Rectangle(0, y - 8, LeftAxis - 10, 16);
             TextRenderer.DrawText(graphics, label, Theme.Badge, area, Theme.TextSecondary,
                 TextFormatFlags.Right | TextFormatFlags.NoPadding);
         }
-        graphics.DrawLine(axis, plot.Left, plot.Top, plot.Left, plot.Bottom);
+        graphics.DrawLine(axisPen, plot.Left, plot.Top, plot.Left, plot.Bottom);
     }
 
     private void DrawBars(Graphics graphics, Rectangle plot, double topHours)
@@ -289,12 +286,12 @@ internal sealed class DurationChart : Control
 
         var last = _series[^1];
         var first = _series[0];
-        var dayFmt = AxisFormat.ForTimeSpan(last.Moment - first.Moment);
+        var labelFormat = AxisFormat.ForTimeSpan(last.Moment - first.Moment);
         // Aggregated items fall on midnight, so a time-of-day format is replaced by the date
         // alone.
-        if (_aggregated && (dayFmt == "HH:mm" || dayFmt == "MM-dd HH:mm"))
+        if (_aggregated && (labelFormat == "HH:mm" || labelFormat == "MM-dd HH:mm"))
         {
-            dayFmt = "MM-dd";
+            labelFormat = "MM-dd";
         }
 
         // Up to four evenly spaced labels; the set removes duplicates for small counts, for
@@ -306,7 +303,7 @@ internal sealed class DurationChart : Control
         {
             var x = plot.Left + (int)Math.Round(slot * idx + slot / 2d);
             var area = new Rectangle(x - 60, plot.Bottom + 8, 120, 16);
-            TextRenderer.DrawText(graphics, _series[idx].Moment.ToString(dayFmt, CultureInfo.InvariantCulture),
+            TextRenderer.DrawText(graphics, _series[idx].Moment.ToString(labelFormat, CultureInfo.InvariantCulture),
                 Theme.Badge, area, Theme.TextSecondary,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);
         }

@@ -110,7 +110,7 @@ internal sealed class OnboardingForm : Form
         _channels.SelectedIndexChanged += (_, _) => ApplyChannel();
         leftCard.Controls.Add(_channels);
 
-        var right = new RoundedPanel { Location = new Point(272, 96), Size = new Size(384, 282), SurroundColor = Theme.Canvas, FillColor = Theme.Surface, BorderColor = Theme.Border, CornerRadius = 10 };
+        var rightCard = new RoundedPanel { Location = new Point(272, 96), Size = new Size(384, 282), SurroundColor = Theme.Canvas, FillColor = Theme.Surface, BorderColor = Theme.Border, CornerRadius = 10 };
         _lblChannelHint.Font = Theme.Small;
         _lblChannelHint.ForeColor = Theme.TextSecondary;
         _lblChannelHint.AutoSize = false;
@@ -144,13 +144,13 @@ internal sealed class OnboardingForm : Form
         _lblStatus.AutoSize = false;
         _lblStatus.Location = new Point(168, 208);
         _lblStatus.Size = new Size(198, 40);
-        right.Controls.Add(_lblChannelHint);
-        right.Controls.Add(_lblInputCaption);
-        right.Controls.Add(_input);
-        right.Controls.Add(_lblSecretCaption);
-        right.Controls.Add(_secret);
-        right.Controls.Add(_btnTest);
-        right.Controls.Add(_lblStatus);
+        rightCard.Controls.Add(_lblChannelHint);
+        rightCard.Controls.Add(_lblInputCaption);
+        rightCard.Controls.Add(_input);
+        rightCard.Controls.Add(_lblSecretCaption);
+        rightCard.Controls.Add(_secret);
+        rightCard.Controls.Add(_btnTest);
+        rightCard.Controls.Add(_lblStatus);
 
         var footer = new Panel { Dock = DockStyle.Bottom, Height = 68, BackColor = Theme.Canvas };
         footer.Paint += (_, e) => Theme.DrawBottomBorder(e.Graphics, new Rectangle(0, 0, footer.Width, 1));
@@ -172,7 +172,7 @@ internal sealed class OnboardingForm : Form
         footer.Controls.Add(_btnFinish);
 
         Controls.Add(leftCard);
-        Controls.Add(right);
+        Controls.Add(rightCard);
         Controls.Add(footer);
         Controls.Add(header);
         // Esc closes through Skip, leaving Completed false.
@@ -192,9 +192,9 @@ internal sealed class OnboardingForm : Form
         // sent under another, but anything typed is lost when the channel changes.
         _input.Value = string.Empty;
         // A hidden secret row is ignored by both OnTest and OnFinish.
-        var secret = ImChannelLabels.SupportsSecret(ch);
-        _lblSecretCaption.Visible = secret;
-        _secret.Visible = secret;
+        var supportsSecret = ImChannelLabels.SupportsSecret(ch);
+        _lblSecretCaption.Visible = supportsSecret;
+        _secret.Visible = supportsSecret;
         _secret.Value = string.Empty;
         _lblStatus.Text = string.Empty;
     }

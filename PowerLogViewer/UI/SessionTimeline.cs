@@ -72,9 +72,9 @@ internal sealed class SessionTimeline : Control
 
             foreach (var (sleep, resume) in session.SleepSegments)
             {
-                var s1 = X(sleep);
-                var s2 = X(resume);
-                if (s2 > s1) g.FillRectangle(sleepFill, s1, track.Top + 3, s2 - s1, track.Height - 6);
+                var sleepX = X(sleep);
+                var resumeX = X(resume);
+                if (resumeX > sleepX) g.FillRectangle(sleepFill, sleepX, track.Top + 3, resumeX - sleepX, track.Height - 6);
             }
         }
 

@@ -19,7 +19,7 @@ internal sealed class SearchBox : Control
     /// <summary>
     /// Horizontal centre of the magnifier glyph.
     /// </summary>
-    private const int GlyphLeft = 14;
+    private const int GlyphCenterX = 14;
     /// <summary>
     /// Left edge of the inner TextBox, just right of the glyph.
     /// </summary>
@@ -128,8 +128,8 @@ internal sealed class SearchBox : Control
         if (focused) Theme.DrawGlow(g, rect, 7, Theme.Accent, 45, 4);
         // 静态光层次（不随焦点抬升 rest 面）：Light(SurfaceMuted,0.1) 高光 → SurfaceMuted；
         // 描边聚焦时 Accent，否则 Border。
-        var restMerged = ControlPaint.Light(Theme.SurfaceMuted, 0.1f);
-        Theme.FillGlass(g, rect, 7, restMerged, Theme.SurfaceMuted,
+        var highlight = ControlPaint.Light(Theme.SurfaceMuted, 0.1f);
+        Theme.FillGlass(g, rect, 7, highlight, Theme.SurfaceMuted,
             focused ? Theme.Accent : Theme.Border);
         DrawMagnifier(g, focused);
         if (HasText) DrawClearButton(g);
@@ -144,10 +144,10 @@ internal sealed class SearchBox : Control
             StartCap = LineCap.Round,
             EndCap = LineCap.Round
         };
-        // A circle of radius 4.6 centred on GlyphLeft at mid-height, with the handle running down
+        // A circle of radius 4.6 centred on GlyphCenterX at mid-height, with the handle running down
         // and right from near its edge to 6.9px out.
-        graphics.DrawEllipse(pen, GlyphLeft - 4.6f, cy - 4.6f, 9.2f, 9.2f);
-        graphics.DrawLine(pen, GlyphLeft + 3.312f, cy + 3.312f, GlyphLeft + 6.9f, cy + 6.9f);
+        graphics.DrawEllipse(pen, GlyphCenterX - 4.6f, cy - 4.6f, 9.2f, 9.2f);
+        graphics.DrawLine(pen, GlyphCenterX + 3.312f, cy + 3.312f, GlyphCenterX + 6.9f, cy + 6.9f);
     }
 
     private void DrawClearButton(Graphics graphics)

@@ -12,11 +12,9 @@ using System.Windows.Forms;
 namespace PowerLogViewer.UI.Controls;
 
 /// <summary>
-/// KPI cell for the Windows Events dashboard strip.
+/// KPI cell for the main window's stats row.
 ///
-/// Four of these sit in a single connected glass strip (seam lines are drawn by
-/// the form, not here) so they read as one instrument cluster rather than
-/// floating cards. The whole block is left-aligned: caption up top, value large
+/// The whole block is left-aligned: caption up top, value large
 /// underneath, and a single-corner accent mark at the bottom-left corner.
 /// Colour comes from the value itself, never from chrome — the accent mark is
 /// there for orientation, not as a status light.
@@ -105,16 +103,16 @@ internal sealed class StatCard : RoundedPanel
 
         Rectangle bounds = CardBounds;
         // Both offsets place the centre of the glow and dot from the card's top-left. The dot
-        // spans 5 px either side, and the caption starts at left + 14 = 34 px so it clears the
-        // dot.
-        const int left = 20;
-        const int top = 20;
+        // spans 5 px either side, and the caption starts at dotCenterX + 14 = 34 px so it clears
+        // the dot.
+        const int dotCenterX = 20;
+        const int dotCenterY = 20;
 
         // Soft colour wash seeded by the corner mark — context, and (unlike a
         // hard edge bar) it does not make the card read as a status alert.
         Theme.DrawRadialGlow(
             g,
-            new PointF(bounds.X + left, bounds.Y + top),
+            new PointF(bounds.X + dotCenterX, bounds.Y + dotCenterY),
             16,
             Accent,
             alpha: 70);
@@ -122,14 +120,14 @@ internal sealed class StatCard : RoundedPanel
         // Corner mark: one short accent dot for orientation.
         using (var brush = new SolidBrush(Accent))
         {
-            g.FillEllipse(brush, bounds.X + left - 5, bounds.Y + top - 5, 10, 10);
+            g.FillEllipse(brush, bounds.X + dotCenterX - 5, bounds.Y + dotCenterY - 5, 10, 10);
         }
 
         TextRenderer.DrawText(
             g,
             Caption,
             Theme.Small,
-            new Point(bounds.X + left + 14, bounds.Y + 13),
+            new Point(bounds.X + dotCenterX + 14, bounds.Y + 13),
             Theme.TextSecondary,
             TextFormatFlags.NoPadding);
 

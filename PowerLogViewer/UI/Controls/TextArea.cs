@@ -11,8 +11,8 @@ using System.Windows.Forms;
 namespace PowerLogViewer.UI.Controls;
 
 /// <summary>
-/// Themed multiline input for the admin-node UIs (SMTP extra configuration,
-/// file-type filter lists). Same darkened-recess glass as <see cref="TextField"/>,
+/// Themed multiline input for the feedback text and the IM message template.
+/// Same darkened-recess glass as <see cref="TextField"/>,
 /// with a themed vertical scroll bar so long content still has a visible,
 /// draggable scroller.
 /// </summary>
@@ -95,12 +95,11 @@ internal sealed class TextArea : Control
 
     private void LayoutInput()
     {
-        int inset = InputInset;
-        _input.Location = new Point(inset, inset);
+        _input.Location = new Point(InputInset, InputInset);
         // For example, a 300 x 140 control gives a 276 x 116 box at (12, 12). Both sides are
         // floored at 20 px when the control is very small.
-        _input.Width = Math.Max(20, Width - inset * 2);
-        _input.Height = Math.Max(20, Height - inset * 2);
+        _input.Width = Math.Max(20, Width - InputInset * 2);
+        _input.Height = Math.Max(20, Height - InputInset * 2);
     }
 
     protected override void OnPaint(PaintEventArgs e)

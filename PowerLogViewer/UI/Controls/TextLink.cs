@@ -46,7 +46,7 @@ internal sealed class TextLink : Control
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;
 
-        Color paint = !Enabled ? Theme.TextTertiary : (_hover ? Theme.AccentHover : LinkColor);
+        Color textColor = !Enabled ? Theme.TextTertiary : (_hover ? Theme.AccentHover : LinkColor);
         Rectangle bounds = new Rectangle(0, 0, Width, Height);
 
         TextRenderer.DrawText(
@@ -54,7 +54,7 @@ internal sealed class TextLink : Control
             Text,
             Font,
             bounds,
-            paint,
+            textColor,
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
         if (_hover && Enabled && !string.IsNullOrEmpty(Text))
@@ -65,7 +65,7 @@ internal sealed class TextLink : Control
             Size size = TextRenderer.MeasureText(g, Text, Font, Size.Empty, TextFormatFlags.NoPadding);
             int underlineX = (Width - size.Width) / 2;
             int underlineY = (Height + size.Height) / 2;
-            using Pen underlinePen = new Pen(paint);
+            using Pen underlinePen = new Pen(textColor);
             g.DrawLine(underlinePen, underlineX, underlineY, underlineX + size.Width, underlineY);
         }
     }

@@ -46,7 +46,7 @@ public sealed class ThemedScrollBar : Control
     /// <summary>
     /// Height in pixels of each arrow square; the track is the space between them.
     /// </summary>
-    private const int Arrow = 16;
+    private const int ArrowSize = 16;
 
     public event EventHandler? Scroll;
 
@@ -124,13 +124,13 @@ public sealed class ThemedScrollBar : Control
 
     private void Clamp() => _value = Clamp(_value);
 
-    private int TrackHeight => Height - Arrow * 2;
+    private int TrackHeight => Height - ArrowSize * 2;
 
-    private Rectangle TrackArea => new(0, Arrow, Width, TrackHeight);
+    private Rectangle TrackArea => new(0, ArrowSize, Width, TrackHeight);
 
-    private Rectangle UpArrow => new(0, 0, Width, Arrow);
+    private Rectangle UpArrow => new(0, 0, Width, ArrowSize);
 
-    private Rectangle DownArrow => new(0, Height - Arrow, Width, Arrow);
+    private Rectangle DownArrow => new(0, Height - ArrowSize, Width, ArrowSize);
 
     private int ThumbHeight
     {
@@ -155,13 +155,13 @@ public sealed class ThemedScrollBar : Control
             int thumbHeight = ThumbHeight;
             if (MaxScroll <= 0)
             {
-                return new Rectangle(0, Arrow, Width, thumbHeight);
+                return new Rectangle(0, ArrowSize, Width, thumbHeight);
             }
 
             // With the 30 px thumb above, travel is 138 px, so Value 45 of MaxScroll 90 puts the
             // thumb top at 16 + 69 = 85.
             int travel = TrackHeight - thumbHeight;
-            int y = Arrow + (int)((double)_value / MaxScroll * travel);
+            int y = ArrowSize + (int)((double)_value / MaxScroll * travel);
             return new Rectangle(0, y, Width, thumbHeight);
         }
     }
@@ -178,7 +178,7 @@ public sealed class ThemedScrollBar : Control
         }
 
         // Too short to hold both arrows, so only the backdrop is painted.
-        if (Height <= Arrow * 2)
+        if (Height <= ArrowSize * 2)
         {
             return;
         }
@@ -237,7 +237,7 @@ public sealed class ThemedScrollBar : Control
             {
                 // Inverts the ThumbRect mapping. For example, a pointer at y 100 with a 10 px
                 // offset gives rel 74, and 74 / 138 × 90 rounds to a Value of 48.
-                int rel = e.Y - _dragOffset - Arrow;
+                int rel = e.Y - _dragOffset - ArrowSize;
                 Value = (int)Math.Round((double)rel / travel * MaxScroll);
             }
 
