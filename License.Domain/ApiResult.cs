@@ -8,7 +8,7 @@ namespace License.Domain;
 public sealed record ApiResult<T>(int Code, string Message, T? Data)
 {
     public static ApiResult<T> Ok(T data)
-        => new(0, "ok", data);
+        => new(ApiErrorCodes.Ok, "ok", data);
 
     public static ApiResult<T> Fail(int code, string message)
         => new(code, message, default);

@@ -32,7 +32,7 @@ public sealed class AppUser
 /// <summary>卡密：服务端只保存单向哈希，不保存原文；支持按状态流转。</summary>
 public sealed class CardCode
 {
-    // 列长上限：一期存量 hashlen='64'。单点收口（R11），Create/SetNote 共用。
+    // 列长上限：存量 hashlen='64'。单点收口，Create/SetNote 共用。
     public const int MaxBatchNoLength = 24;
     /// <summary>
     /// Applies to the trimmed note, so surrounding spaces never count toward the 200.
@@ -53,8 +53,8 @@ public sealed class CardCode
     private CardCode() { }
 
     /// <summary>
-    /// 工厂法唯一入口：参数校验 + 构造单一来源（R1 R2 收口）。
-    /// 一期存量 hashlen='64'（SHA-256 十六进制），故 codeHash 必须恰为 64 位，
+    /// 工厂法唯一入口：参数校验 + 构造单一来源。
+    /// 存量 hashlen='64'（SHA-256 十六进制），故 codeHash 必须恰为 64 位，
     /// 否则抛 ArgumentException（键名 "codeHash"）→ 上游优雅 400/404 而非 Oracle ORA-01401 的 500。
     /// </summary>
     public static CardCode Create(string codeHash, int productId, string? batchNo = null, string? note = null)

@@ -7,7 +7,7 @@
 namespace License.Domain;
 
 /// <summary>
-/// 反馈与建议（设计 §3.2 / §3.8 / §3.16 / 契约冻结表 Db9）。
+/// 反馈与建议（设计 §3.2 / §3.8 / §3.16）。
 /// 附件：单图，路径与类型超长时截断。
 /// </summary>
 public sealed class Feedback

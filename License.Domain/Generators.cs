@@ -65,7 +65,7 @@ public static class CardCodeGenerator
         return $"{buffer[..4]}-{buffer[4..8]}-{buffer[8..12]}-{buffer[12..16]}-{buffer[16..20]}";
     }
 
-    /// <summary>SHA-256 大写十六进制（一期存量 hashlen='64'，服务端只存哈希）。</summary>
+    /// <summary>SHA-256 大写十六进制（存量 hashlen='64'，服务端只存哈希）。</summary>
     public static string Hash(string code)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(code)));
 
