@@ -1750,12 +1750,12 @@ internal static class SelfTest
 
     // ---------------------------------------------------------------- 界面截图
 
-    public static int RunLicenseUiTest(string screenshotPath)
+    public static int RunLicenseUiTest(string png)
     {
         // All outputs share the screenshot path minus its extension. The trace file is truncated
         // first and each step appends a time-stamped marker, so after a hang or a crash its last
         // line shows the last step reached.
-        var basePath = Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath));
+        var basePath = Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png));
         // Set before ActivationForm is constructed, so construction already sees it; it is not
         // reset afterwards.
         ActivationForm.SuppressAutoOrder = true;
@@ -1777,7 +1777,7 @@ internal static class SelfTest
             // before RenderPreview.
             Settle(200);
             Trace("D:pumped");
-            form.RenderPreview(screenshotPath);
+            form.RenderPreview(png);
             Trace("E:rendered");
             form.Close();
             Trace("F:closed");
@@ -2222,7 +2222,7 @@ internal static class SelfTest
         Recipients = ["owner@example.com", "ops@example.com"]
     };
 
-    public static int RunMailUiTest(string screenshotPath)
+    public static int RunMailUiTest(string png)
     {
         // Renders the settings form in several states, then opens tutorial chapters 6, 7 and 8
         // from it. Returns 1 unless every opened chapter has the expected title.
@@ -2231,15 +2231,15 @@ internal static class SelfTest
         form.Location = new System.Drawing.Point(0, 0);
         form.Show();
         Settle(200);
-        form.RenderPreview(screenshotPath);
+        form.RenderPreview(png);
 
         // All toggles off renders the -off variant beside the main image; they are then all turned
         // on before the tab shots.
         form.SetToggles(false, false, false, false);
         Settle(120);
-        form.RenderPreview(Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath) + "-off" + Path.GetExtension(screenshotPath)));
+        form.RenderPreview(Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png) + "-off" + Path.GetExtension(png)));
 
-        var basePath = Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath));
+        var basePath = Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png));
         form.SetToggles(true, true, true, true);
         // Tab indexes 1, 2 and 3 match the -im, -policy and -about image names.
         form.SelectTabForDiagnostics(1);
@@ -2451,19 +2451,19 @@ internal static class SelfTest
         part.Save(path, ImageFormat.Png);
     }
 
-    public static int RunFeedbackUiTest(string screenshotPath)
+    public static int RunFeedbackUiTest(string png)
     {
         EnsureInitialized();
         // Renders the feedback form twice from a single Show: once with the flag false into the
         // given path, and once with it true into the -shot image.
-        var basePath = Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", Path.GetFileNameWithoutExtension(screenshotPath));
+        var basePath = Path.Combine(Path.GetDirectoryName(png) ?? ".", Path.GetFileNameWithoutExtension(png));
         using var gate = new LicenseGate();
         using var form = new FeedbackForm(gate, "customer@example.com");
         form.StartPosition = FormStartPosition.Manual;
         form.Location = new System.Drawing.Point(0, 0);
         form.Show();
         Settle(200);
-        form.RenderPreview(screenshotPath, false);
+        form.RenderPreview(png, false);
         form.RenderPreview(basePath + "-shot.png", true);
         form.Close();
         return 0;
@@ -2750,7 +2750,7 @@ internal static class SelfTest
         return string.IsNullOrWhiteSpace(value) ? "（未采集到）" : value;
     }
 
-    public static int RunDialogTest(string screenshotPath)
+    public static int RunDialogTest(string png)
     {
         // Builds a text dialog from a main form, then renders its scroll bar and the dialog
         // itself. The 40 filler lines make the text long enough to need the themed scroll bar.
@@ -2793,12 +2793,12 @@ internal static class SelfTest
                 graphics.DrawImage(barImage, scrollBar.Location);
             }
 
-            hostImage.Save(Path.Combine(Path.GetDirectoryName(screenshotPath) ?? ".", "host.png"), ImageFormat.Png);
+            hostImage.Save(Path.Combine(Path.GetDirectoryName(png) ?? ".", "host.png"), ImageFormat.Png);
         }
 
         using var shot = new Bitmap(dialog.Width, dialog.Height);
         dialog.RenderToBitmap(shot, new System.Drawing.Rectangle(0, 0, dialog.Width, dialog.Height));
-        shot.Save(screenshotPath, ImageFormat.Png);
+        shot.Save(png, ImageFormat.Png);
         dialog.Close();
         return 0;
     }
